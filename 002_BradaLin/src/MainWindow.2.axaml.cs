@@ -294,6 +294,9 @@ public partial class MainWindow
 
     // ======================================================== терминал
 
+    /// <summary>Отмеченная строка списка прежних команд; −1 — ни одна.</summary>
+    private int _last = -1;
+
     /// <summary>Поле ввода: история на стрелках, выбор из списка, Enter выполняет.</summary>
     private void WireTerminal()
     {
@@ -332,6 +335,9 @@ public partial class MainWindow
         PixelGrid.Field(search);
         AutomationProperties.SetAutomationId(search, "find_commands");
         var lines = new StackPanel();
+        // The remembered commands, and those of them the search lets through.
+        List<string> all = [];
+        List<string> shown = [];
         var panel = new StackPanel
         {
             Children =
@@ -349,6 +355,84 @@ public partial class MainWindow
         flyout.Opening += (_, _) => Refill();
         // Focus is set only once the flyout is open, so typing goes straight to the filter.
         flyout.Opened += (_, _) => search.Focus();
+
+        // Up and Down in the search box move the mark over the rows; Enter takes the marked row,
+        // or the first one when none is marked.
+        search.KeyDown += (_, e) =>
+        {
+            if (shown.Count == 0) return;
+            if (e.Key is Key.Down or Key.Up)
+            {
+                _last = Math.Clamp(_last + (e.Key == Key.Down ? 1 : -1), 0, shown.Count - 1);
+                Select();
+                e.Handled = true;
+            }
+            else if (e.Key == Key.Enter)
+            {
+                Take(shown[Math.Max(_last, 0)]);
+                e.Handled = true;
+            }
+        };
+
+        // The memory is read on each opening, pinned commands first.
+        void Refill()
+        {
+            search.PlaceholderText = Lang.T("поиск по списку");
+            // The list is as wide as the command row, so long commands stay readable.
+            panel.Width = Math.Max(CommandRow.Bounds.Width, 320);
+            all = _commands.Recall();
+            _last = -1;
+            Select();
+        }
+
+        // Rows of the commands that hold every search word; the marked one (_last) is lit.
+        void Select()
+        {
+            lines.Children.Clear();
+            string[] words = Search.Words(search.Text);
+            shown = all.Where(command => words.All(word => command.Contains(word, StringComparison.OrdinalIgnoreCase))).ToList();
+            for (int i = 0; i < shown.Count; i++)
+            {
+                string command = shown[i];
+                bool pinned = _commands.Pinned.Contains(command);
+                var pin = Icons.Sign("pin");
+                var mark = new Button { Classes = { "cardicon" }, Content = pin };
+                if (pinned) pin.Stroke = Tones.Of("gold").Ink;
+                else mark.Classes.Add("ghost");
+                ToolTip.SetTip(mark, Lang.T(pinned ? "Открепить команду." : "Закрепить команду: она встанет в начало списка."));
+                mark.Click += (_, _) => Keep(() => _commands.Pin(command, !pinned));
+                var line = new Button { Classes = { "dropdownrow" }, Content = command };
+                line.Classes.Set("on", i == _last);
+                line.Click += (_, _) => Take(command);
+                var drop = new Button { Classes = { "cardicon", "ghost" }, Content = Icons.Sign("trash-2") };
+                ToolTip.SetTip(drop, Lang.T("Убрать команду из списка."));
+                drop.Click += (_, _) => Keep(() => _commands.Remove(command));
+                var row = new Grid { Classes = { "dropline" }, ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
+                Grid.SetColumn(line, 1);
+                Grid.SetColumn(drop, 2);
+                row.Children.Add(mark);
+                row.Children.Add(line);
+                row.Children.Add(drop);
+                lines.Children.Add(row);
+            }
+            if (lines.Children.Count == 0)
+                lines.Children.Add(new TextBlock { Classes = { "note" }, Text = Lang.T("ничего не найдено"), Margin = new Thickness(4, 2) });
+        }
+
+        // A pin or a removal is saved at once and the rows are painted again.
+        void Keep(Action change)
+        {
+            change();
+            _commands.Save();
+            all = _commands.Recall();
+            Select();
+        }
+
+        void Take(string command)
+        {
+            flyout.Hide();
+            Put(command);
+        }
     }
 
     /// <summary>Консоль запоминает выбранную командную строку.</summary>

@@ -43,7 +43,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// A null badge adds nothing, so the machine row only shows entries that were produced.
     /// </summary>
-    void Badge(Badge? badge)
+    void AddBadge(Badge? badge)
     {
         if (badge != null)
         {

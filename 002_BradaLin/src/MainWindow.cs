@@ -105,6 +105,14 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>A run from a page may have installed or fetched packages, so the inventory is read again.</summary>
+    void TakePackageResults()
+    {
+        if (_packageRunValues == null) return;
+        _packageRunValues = null;
+        _ = ReadPackageInventory(true);
+    }
+
     /// <summary>
     /// Package ids are matched case-insensitively; on duplicate ids the first entry wins instead of
     /// throwing from ToDictionary.

@@ -27,7 +27,7 @@ namespace BradaLin.Core
 
         /// <summary>True when the binary runs from the install's App folder.</summary>
         public static bool Released { get; } =
-            string.Equals(Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\'),
+            string.Equals(Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\', '/'),
                           Path.Combine(Root, "App"), StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace BradaLin.Core
                 var full = Path.GetFullPath(path);
                 // The trailing separator stops a sibling folder such as Root2 from matching Root
                 // as a prefix.
-                var root = Root.TrimEnd('\\') + "\\";
+                var root = Root.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full[root.Length..] : full;
             }
             catch { return path; }

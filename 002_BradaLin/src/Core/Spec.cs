@@ -16,6 +16,7 @@ namespace BradaLin.Core
         /// given.
         /// </summary>
         [JsonIgnore] public string Name => Words.Pick(TitleRu, Title);
+        public string Icon { get; set; } = "";
         public string About { get; set; } = "";
         public string AboutRu { get; set; } = "";
         [JsonIgnore] public string Tip => Words.Pick(AboutRu, About);

@@ -912,6 +912,8 @@ public sealed class Form
 
     public Action<string, Option>? CardPressed { get; set; }
 
+    public Func<string, Door.PackageState?>? PackageState { get; set; }
+
     private Control? CardButtons(Option option)
     {
         // A card without installer, archive or page actions gets no button column at all.
@@ -1342,6 +1344,27 @@ public sealed class Form
             {
                 Grid.SetColumn(cardButtons, 1);
                 under2.Children.Add(cardButtons);
+            }
+            // A package card says what the inventory knows of it: the version installed, and the newest when behind.
+            if (!versions && (option.Installer || option.Archive || option.Page) && PackageState?.Invoke(option.Key) is { Version.Length: > 0 } state)
+            {
+                (option.Running, option.Newest, option.Behind) = (state.Version, state.Newest, state.Newest.Length > 0 && state.Newest != state.Version);
+                // The same words as a driver's standing, wrapped inside the card rather than run past it.
+                WrapPanel standing = new() { ItemSpacing = 5, Margin = new Thickness(27, 0, 6, 5) };
+                foreach ((string text, string kind, string tone) in StandingWords(option))
+                {
+                    TextBlock word = new() { Text = kind == "word" ? Lang.T(text) : text, Classes = { kind == "word" ? "badge" : kind == "number" ? "badgenumber" : "count" } };
+                    if (tone.Length > 0)
+                    {
+                        word.Foreground = Tones.Of(tone).Ink;
+                    }
+                    standing.Children.Add(word);
+                }
+                AutomationProperties.SetAutomationId(standing, "standing");
+                under2.RowDefinitions = new RowDefinitions("Auto,Auto");
+                Grid.SetRow(standing, 1);
+                Grid.SetColumnSpan(standing, 2);
+                under2.Children.Add(standing);
             }
             Border card = new() { Classes = { "ptile" }, Child = under2, BorderBrush = look.Rim, Background = look.Wash };
             void Painted()

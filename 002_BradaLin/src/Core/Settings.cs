@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace BradaLin.Core
+{
+    /// <summary>The window's own settings, kept as JSON in the config folder.</summary>
+    public sealed class Settings
+    {
+        private static readonly JsonSerializerOptions Json = new()
+        {
+            PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
+            PropertyNameCaseInsensitive = true,
+            WriteIndented = true,
+        };
+
+        public static string FilePath => Path.Combine(Paths.Config, "window-settings.json");
+
+        public string Lang { get; set; } = "";
+        /// <summary>Only "ru" and "en" are known; anything else speaks Russian.</summary>
+        [JsonIgnore] public string LanguageInUse => Lang is "ru" or "en" ? Lang : "ru";
+        public string Look { get; set; } = "codedark";
+        public double Width { get; set; }
+        public double Height { get; set; }
+        public bool CompactNavigation { get; set; }
+        public string UiFont { get; set; } = "";
+        public string LogFont { get; set; } = "";
+        public double UiShift { get; set; }
+        public double LogSize { get; set; } = 10.5;
+        public string Target { get; set; } = "downloads";
+        public string TargetFolder { get; set; } = "";
+        public string SourceFolder { get; set; } = "";
+
+        /// <summary>A missing or damaged file gives the defaults.</summary>
+        public static Settings Load()
+        {
+            try
+            {
+                var loaded = JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath), Json);
+                if (loaded != null)
+                {
+                    // JSON null for a text field would leave the window with a null string.
+                    loaded.Lang ??= "";
+                    loaded.Look ??= "codedark";
+                    loaded.UiFont ??= "";
+                    loaded.LogFont ??= "";
+                    loaded.Target ??= "downloads";
+                    loaded.TargetFolder ??= "";
+                    loaded.SourceFolder ??= "";
+                    return loaded;
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
+            {
+            }
+            return new Settings();
+        }
+
+        /// <summary>Written to a temporary file first, so a half-written file never replaces a good one.</summary>
+        public void Save()
+        {
+            try
+            {
+                Directory.CreateDirectory(Paths.Config);
+                string temp = FilePath + ".tmp";
+                File.WriteAllText(temp, JsonSerializer.Serialize(this, Json));
+                File.Move(temp, FilePath, true);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
+    }
+}

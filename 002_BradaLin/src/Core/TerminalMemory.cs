@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+
+namespace BradaLin.Core
+{
+    /// <summary>The terminal's command history, pinned commands, shell and unsent text, kept between starts.</summary>
+    public sealed class TerminalMemory
+    {
+        private const int Keep = 200;
+        private static readonly JsonSerializerOptions Json = new()
+        {
+            PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
+            PropertyNameCaseInsensitive = true,
+            WriteIndented = true,
+        };
+
+        private static string FilePath => Path.Combine(Paths.Config, "terminal.json");
+
+        public string Last { get; set; } = "";
+        public string Shell { get; set; } = "pwsh";
+        /// <summary>Newest first.</summary>
+        public List<string> History { get; set; } = new();
+        public HashSet<string> Pinned { get; set; } = new();
+
+        public static TerminalMemory Load()
+        {
+            try
+            {
+                var loaded = JsonSerializer.Deserialize<TerminalMemory>(File.ReadAllText(FilePath), Json);
+                if (loaded != null)
+                {
+                    loaded.Last ??= "";
+                    loaded.Shell ??= "pwsh";
+                    loaded.History ??= new();
+                    loaded.Pinned ??= new();
+                    return loaded;
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
+            {
+            }
+            return new TerminalMemory();
+        }
+
+        public void Save()
+        {
+            try
+            {
+                Directory.CreateDirectory(Paths.Config);
+                string temp = FilePath + ".tmp";
+                File.WriteAllText(temp, JsonSerializer.Serialize(this, Json));
+                File.Move(temp, FilePath, true);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
+
+        /// <summary>A used command moves to the top; the oldest unpinned ones fall off past the limit.</summary>
+        public void Used(string command)
+        {
+            History.Remove(command);
+            History.Insert(0, command);
+            while (History.Count > Keep)
+            {
+                int drop = History.FindLastIndex(one => !Pinned.Contains(one));
+                if (drop < 0) break;
+                History.RemoveAt(drop);
+            }
+        }
+
+        /// <summary>Pinned commands first, then the rest; each group newest first.</summary>
+        public List<string> Recall() =>
+            History.Where(Pinned.Contains).Concat(History.Where(one => !Pinned.Contains(one))).ToList();
+
+        public void Pin(string command, bool on)
+        {
+            if (on && History.Contains(command)) Pinned.Add(command);
+            else Pinned.Remove(command);
+        }
+
+        public void Remove(string command)
+        {
+            History.Remove(command);
+            Pinned.Remove(command);
+        }
+    }
+}

@@ -1,0 +1,154 @@
+using System.Diagnostics;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using BradaLin.Core;
+
+namespace BradaLin.Tests;
+
+// Issue 3's jobs through the started window, against the worker stand-in.
+public class WindowDoorTests : IDisposable
+{
+    public WindowDoorTests()
+    {
+        // Runs land in the stand-in's own output folder, not the machine's Downloads.
+        Directory.CreateDirectory(Paths.Config);
+        File.WriteAllText(Settings.FilePath, "{\"target\": \"output\"}");
+        File.Delete(Path.Combine(Paths.Config, "terminal.json"));
+    }
+
+    public void Dispose()
+    {
+        File.Delete(Settings.FilePath);
+        File.Delete(Path.Combine(Paths.Config, "terminal.json"));
+    }
+
+    static T Named<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
+
+    static Control? Find(Window window, string id) =>
+        window.GetLogicalDescendants().OfType<Control>().FirstOrDefault(one => AutomationProperties.GetAutomationId(one) == id);
+
+    static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    static void Until(Func<bool> done, int seconds = 60)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done() && clock.Elapsed < TimeSpan.FromSeconds(seconds))
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(20);
+        }
+        Assert.True(done(), "timed out");
+    }
+
+    // The terminal's text, line by line.
+    static string Log(Window window) =>
+        string.Concat(Named<StackPanel>(window, "LogPages").Children.OfType<TextBlock>()
+            .SelectMany(page => page.Inlines ?? []).Select(inline => inline is Run run ? run.Text : "\n"));
+
+    static MainWindow Started()
+    {
+        MainWindow window = new();
+        window.Show();
+        Until(() => Named<TextBlock>(window, "StatusText").Text == "Готово.");
+        return window;
+    }
+
+    static string Outcome(Window window) => Named<TextBlock>(window, "OutcomeText").Text ?? "";
+
+    static void Open(Window window, string section, string page)
+    {
+        Click(Find(window, "section_" + section)!);
+        Until(() => Find(window, "page_" + section + "_" + page) != null);
+        Click(Find(window, "page_" + section + "_" + page)!);
+    }
+
+    [AvaloniaFact]
+    public void StartShowsWhatTheWorkerDescribes()
+    {
+        MainWindow window = Started();
+        foreach (string id in new[] { "section_winget", "section_drivers", "section_system", "run_self_check", "run_clear_output" })
+            Assert.True(Find(window, id) is { IsEnabled: true }, id);
+        Open(window, "drivers", "gpu");
+        Until(() => Find(window, "run_gpu_drivers") != null);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void MissingWorkerIsNamedAndNothingRuns()
+    {
+        string script = Paths.DoorScript;
+        File.Move(script, script + ".away");
+        try
+        {
+            MainWindow window = new();
+            window.Show();
+            Until(() => Named<TextBlock>(window, "CardsNote").IsVisible);
+            Assert.Contains(script, Named<TextBlock>(window, "CardsNote").Text);
+            Assert.Null(Find(window, "run_self_check"));
+            window.Close();
+        }
+        finally { File.Move(script + ".away", script); }
+    }
+
+    [AvaloniaFact]
+    public void RunFromItsButtonShowsLineOutputOutcomeAndResult()
+    {
+        MainWindow window = Started();
+        string result = Path.Combine(Paths.Root, "output", "gpu_drivers.json");
+        File.Delete(result);
+        Open(window, "drivers", "gpu");
+        Until(() => Find(window, "run_gpu_drivers") != null);
+        Click(Find(window, "run_gpu_drivers")!);
+        Until(() => Outcome(window) == "ГОТОВО");
+        string log = Log(window);
+        Assert.Contains("[GUI] gpu_drivers", log);
+        Assert.Contains("step 3 of 3", log);
+        Assert.DoesNotContain("@@event", log);
+        Assert.Contains("===== OK:", log);
+        Assert.True(File.Exists(result));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void StopAsksTheWorkerAndTheRunEndsStopped()
+    {
+        MainWindow window = Started();
+        Open(window, "windows", "edition");
+        Until(() => Find(window, "run_make_answer_file") != null);
+        Click(Find(window, "run_make_answer_file")!);
+        Until(() => Log(window).Contains("step 1 of"));
+        Click(Named<Button>(window, "StopButton"));
+        Until(() => Outcome(window) == "ОСТАНОВЛЕНО");
+        Assert.Contains("stop file found", Log(window));
+        Assert.Contains("===== STOPPED:", Log(window));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void TypedCommandsShowOnlyTheirOwnOutput()
+    {
+        MainWindow window = Started();
+        TextBox box = Named<TextBox>(window, "CommandBox");
+        Click(Named<Control>(window, "ShellCmd"));
+        box.Text = "echo typed-$((6*7))";
+        Click(Named<Button>(window, "CommandRunButton"));
+        Until(() => Outcome(window) == "ГОТОВО");
+        Assert.Contains("typed-42", Log(window));
+
+        Click(Named<Control>(window, "ShellPwsh"));
+        box.Text = "Write-Output ('ps-' + 6*7); exit 4";
+        Click(Named<Button>(window, "CommandRunButton"));
+        Until(() => Outcome(window) == "ОШИБКА");
+        string log = Log(window);
+        Assert.Contains("ps-42", log);
+        Assert.Contains("код выхода 4", log);
+        Assert.DoesNotContain("[CMD]", log);
+        Assert.DoesNotContain("[EXIT]", log);
+        window.Close();
+    }
+}
