@@ -380,8 +380,10 @@ def run(p, args):
     if said:
         finish("refused", said, 2)
     writes = action not in ("clear_output",)
-    if writes and (not args.target or not os.path.isdir(args.target)):
-        finish("failed", "target folder missing: " + (args.target or "(none given)"), 1)
+    if writes and not args.target:
+        finish("failed", "no target folder given", 1)
+    if writes:
+        os.makedirs(args.target, exist_ok=True)
     steps = max(1, int(params.get("steps", 3)))
     for step in range(steps):
         if stop_asked():

@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace BradaLin.Core
@@ -8,13 +6,6 @@ namespace BradaLin.Core
     /// <summary>The window's own settings, kept as JSON in the config folder.</summary>
     public sealed class Settings
     {
-        private static readonly JsonSerializerOptions Json = new()
-        {
-            PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
-            PropertyNameCaseInsensitive = true,
-            WriteIndented = true,
-        };
-
         public static string FilePath => Path.Combine(Paths.Config, "window-settings.json");
 
         public string Lang { get; set; } = "";
@@ -35,41 +26,19 @@ namespace BradaLin.Core
         /// <summary>A missing or damaged file gives the defaults.</summary>
         public static Settings Load()
         {
-            try
-            {
-                var loaded = JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath), Json);
-                if (loaded != null)
-                {
-                    // JSON null for a text field would leave the window with a null string.
-                    loaded.Lang ??= "";
-                    loaded.Look ??= "codedark";
-                    loaded.UiFont ??= "";
-                    loaded.LogFont ??= "";
-                    loaded.Target ??= "downloads";
-                    loaded.TargetFolder ??= "";
-                    loaded.SourceFolder ??= "";
-                    return loaded;
-                }
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
-            {
-            }
-            return new Settings();
+            var loaded = JsonFile.Load<Settings>(FilePath);
+            if (loaded == null) return new Settings();
+            // JSON null for a text field would leave the window with a null string.
+            loaded.Lang ??= "";
+            loaded.Look ??= "codedark";
+            loaded.UiFont ??= "";
+            loaded.LogFont ??= "";
+            loaded.Target ??= "downloads";
+            loaded.TargetFolder ??= "";
+            loaded.SourceFolder ??= "";
+            return loaded;
         }
 
-        /// <summary>Written to a temporary file first, so a half-written file never replaces a good one.</summary>
-        public void Save()
-        {
-            try
-            {
-                Directory.CreateDirectory(Paths.Config);
-                string temp = FilePath + ".tmp";
-                File.WriteAllText(temp, JsonSerializer.Serialize(this, Json));
-                File.Move(temp, FilePath, true);
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-            }
-        }
+        public void Save() => JsonFile.Save(FilePath, this);
     }
 }

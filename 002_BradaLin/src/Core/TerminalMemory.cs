@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 
 namespace BradaLin.Core
 {
@@ -10,12 +8,6 @@ namespace BradaLin.Core
     public sealed class TerminalMemory
     {
         private const int Keep = 200;
-        private static readonly JsonSerializerOptions Json = new()
-        {
-            PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
-            PropertyNameCaseInsensitive = true,
-            WriteIndented = true,
-        };
 
         private static string FilePath => Path.Combine(Paths.Config, "terminal.json");
 
@@ -27,37 +19,16 @@ namespace BradaLin.Core
 
         public static TerminalMemory Load()
         {
-            try
-            {
-                var loaded = JsonSerializer.Deserialize<TerminalMemory>(File.ReadAllText(FilePath), Json);
-                if (loaded != null)
-                {
-                    loaded.Last ??= "";
-                    loaded.Shell ??= "pwsh";
-                    loaded.History ??= new();
-                    loaded.Pinned ??= new();
-                    return loaded;
-                }
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
-            {
-            }
-            return new TerminalMemory();
+            var loaded = JsonFile.Load<TerminalMemory>(FilePath);
+            if (loaded == null) return new TerminalMemory();
+            loaded.Last ??= "";
+            loaded.Shell ??= "pwsh";
+            loaded.History ??= new();
+            loaded.Pinned ??= new();
+            return loaded;
         }
 
-        public void Save()
-        {
-            try
-            {
-                Directory.CreateDirectory(Paths.Config);
-                string temp = FilePath + ".tmp";
-                File.WriteAllText(temp, JsonSerializer.Serialize(this, Json));
-                File.Move(temp, FilePath, true);
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-            }
-        }
+        public void Save() => JsonFile.Save(FilePath, this);
 
         /// <summary>A used command moves to the top; the oldest unpinned ones fall off past the limit.</summary>
         public void Used(string command)
