@@ -1,0 +1,242 @@
+using System.Diagnostics;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using BradaLin.Core;
+using BradaLin.Views;
+
+namespace BradaLin.Tests;
+
+// The window's questions, sheets, terminal pane and start guard, against the worker stand-in.
+public class WindowJobTests : IDisposable
+{
+    static readonly string TerminalFile = Path.Combine(Paths.Config, "terminal.json");
+
+    public WindowJobTests()
+    {
+        Directory.CreateDirectory(Paths.Config);
+        new Settings { Target = "output" }.Save();
+        File.Delete(TerminalFile);
+    }
+
+    public void Dispose()
+    {
+        File.Delete(Settings.FilePath);
+        File.Delete(TerminalFile);
+    }
+
+    static T Named<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
+
+    static Control? Find(Window window, string id) =>
+        window.GetLogicalDescendants().OfType<Control>().FirstOrDefault(one => AutomationProperties.GetAutomationId(one) == id);
+
+    static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    static void Until(Func<bool> done, int seconds = 60)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done() && clock.Elapsed < TimeSpan.FromSeconds(seconds))
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(20);
+        }
+        Assert.True(done(), "timed out");
+    }
+
+    // Every text under a control, plain or in runs.
+    static string Texts(Control root) =>
+        string.Join("\n", root.GetLogicalDescendants().OfType<TextBlock>()
+            .Select(one => one.Text + string.Concat((one.Inlines ?? []).OfType<Run>().Select(run => run.Text))));
+
+    static string Log(Window window) => Texts(Named<StackPanel>(window, "LogPages"));
+
+    static string Status(Window window) => Named<TextBlock>(window, "StatusText").Text ?? "";
+
+    static string Outcome(Window window) => Named<TextBlock>(window, "OutcomeText").Text ?? "";
+
+    static MainWindow Started()
+    {
+        MainWindow window = new();
+        window.Show();
+        Until(() => Status(window) == "Готово.");
+        return window;
+    }
+
+    static Control Opened(Window window, string section, string page, string run)
+    {
+        Click(Find(window, "section_" + section)!);
+        Until(() => Find(window, "page_" + section + "_" + page) != null);
+        Click(Find(window, "page_" + section + "_" + page)!);
+        Until(() => Find(window, run) != null);
+        return Find(window, run)!;
+    }
+
+    // The question the window put over itself.
+    static T Dialog<T>(Window window) where T : Window
+    {
+        Until(() => window.OwnedWindows.OfType<T>().Any());
+        return window.OwnedWindows.OfType<T>().First();
+    }
+
+    static void Answer(Window dialog, string button) =>
+        Click(dialog.GetLogicalDescendants().OfType<Button>().First(one => one.Name == button));
+
+    [AvaloniaFact]
+    public void GateRefusalIsShownAndNothingRuns()
+    {
+        string empty = Directory.CreateTempSubdirectory("bradalin-empty-").FullName;
+        try
+        {
+            new Settings { Target = "output", SourceFolder = empty }.Save();
+            MainWindow window = Started();
+            Click(Opened(window, "windows", "image", "run_inspect_image"));
+            AskDialog dialog = Dialog<AskDialog>(window);
+            Assert.Contains("нет файлов", Texts(dialog));
+            Assert.Contains(empty, Texts(dialog));
+            Answer(dialog, "AskOk");
+            Until(() => window.OwnedWindows.Count == 0 && Find(window, "run_inspect_image")!.IsEnabled);
+            Assert.Contains("нет файлов", Status(window));
+            Assert.DoesNotContain("inspect_image", Log(window));
+            Assert.Equal("—", Outcome(window));
+            window.Close();
+        }
+        finally { Directory.Delete(empty, true); }
+    }
+
+    [AvaloniaFact]
+    public void DangerousOperationAsksFirst()
+    {
+        string mark = Path.Combine(Paths.Root, "output", "keep-me.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(mark)!);
+        File.WriteAllText(mark, "x");
+        MainWindow window = Started();
+        Control clear = Find(window, "run_clear_output")!;
+
+        Click(clear);
+        AskDialog dialog = Dialog<AskDialog>(window);
+        Assert.Contains("Очистить output", dialog.Title);
+        Answer(dialog, "AskCancel");
+        Until(() => window.OwnedWindows.Count == 0 && Status(window) == "Отменено.");
+        Assert.True(File.Exists(mark));
+
+        Click(clear);
+        Answer(Dialog<AskDialog>(window), "AskYes");
+        Until(() => Outcome(window) == "ГОТОВО");
+        Assert.Contains("removed keep-me.txt", Log(window));
+        Assert.False(File.Exists(mark));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void SecretGoesToTheWorkerOnly()
+    {
+        const string secret = "Tajna-42!x";
+        MainWindow window = Started();
+        Click(Opened(window, "system", "account", "run_set_password"));
+        PromptDialog prompt = Dialog<PromptDialog>(window);
+        prompt.GetLogicalDescendants().OfType<TextBox>().Single().Text = secret;
+        Answer(prompt, "PromptOk");
+        Until(() => Outcome(window) == "ГОТОВО");
+        string log = Log(window);
+        Assert.Contains("password = (secret arrived, 10 characters)", log);
+        Assert.DoesNotContain(secret, log);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void PackageInventoryIsReadAndCachedWhenWingetOpens()
+    {
+        string cache = Path.Combine(Paths.Runtime, "package-inventory.json");
+        File.Delete(cache);
+        MainWindow window = Started();
+        Click(Find(window, "section_winget")!);
+        Until(() => File.Exists(cache));
+        Assert.Contains("Git.Git", File.ReadAllText(cache));
+        Until(() => Find(window, "standing") != null);
+        Assert.Contains("УСТАНОВЛЕНА", Texts(Find(window, "standing")!));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void SecondStartWhileTheWindowIsOpenEndsAtOnce()
+    {
+        Assert.True(OneWindow.Claim("BradaLin"));
+        try
+        {
+            object? code = typeof(App).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]);
+            Assert.Equal(0, code);
+        }
+        finally { OneWindow.Release(); }
+    }
+
+    [AvaloniaFact]
+    public void AboutSheetShowsVersionPlatformAndFolders()
+    {
+        MainWindow window = Started();
+        Click(Named<ToggleButton>(window, "SheetAbout"));
+        string about = Texts(Named<StackPanel>(window, "SheetBody"));
+        Assert.NotNull(Paths.Version);
+        foreach (string shown in new[] { Paths.Version!, Settings.FilePath, Paths.Root, System.Runtime.InteropServices.RuntimeInformation.OSDescription })
+            Assert.Contains(shown, about);
+        Assert.False(Named<Control>(window, "Zones").IsVisible);
+        Click(Named<ToggleButton>(window, "SheetAbout"));
+        Assert.True(Named<Control>(window, "Zones").IsVisible);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void SettingsSheetChipsSetTheDownloadsFolder()
+    {
+        new Settings { Target = "downloads" }.Save();
+        MainWindow window = Started();
+        TextBox target = Named<TextBox>(window, "TargetBox");
+        Assert.Equal(Paths.Short(Paths.SystemDownloads), target.Text);
+        Click(Named<ToggleButton>(window, "SheetSettings"));
+
+        ToggleButton Chip(string name) => Named<StackPanel>(window, "SheetBody").GetLogicalDescendants()
+            .OfType<ToggleButton>().First(one => (one.Content as string) == name);
+        Click(Chip("OUTPUT ПРОГРАММЫ"));
+        Assert.Equal(Paths.Short(Path.Combine(Paths.Root, "output")), target.Text);
+        Assert.Equal("output", Settings.Load().Target);
+        Assert.True(Chip("OUTPUT ПРОГРАММЫ").IsChecked);
+
+        Click(Chip("DOWNLOADS WINDOWS"));
+        Assert.Equal(Paths.Short(Paths.SystemDownloads), target.Text);
+        Assert.Equal("downloads", Settings.Load().Target);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void TerminalQueuesClearsAndWidens()
+    {
+        MainWindow window = Started();
+        TextBox box = Named<TextBox>(window, "CommandBox");
+        Click(Named<Control>(window, "ShellCmd"));
+        box.Text = "sleep 1; echo first-$((1+1))";
+        Click(Named<Button>(window, "CommandRunButton"));
+        Until(() => Named<Button>(window, "StopButton").IsVisible);
+        box.Text = "echo second-$((2+2))";
+        Click(Named<Button>(window, "CommandRunButton"));
+        Assert.StartsWith("Команда в очереди (1)", Status(window));
+        Until(() => Log(window).Contains("second-4"));
+        Until(() => !Named<Button>(window, "StopButton").IsVisible);
+        string log = Log(window);
+        Assert.True(log.IndexOf("first-2") < log.IndexOf("second-4"), log);
+        Assert.Equal("ГОТОВО", Outcome(window));
+
+        Click(Named<Button>(window, "ClearLogButton"));
+        Assert.Equal("", Log(window));
+
+        Control left = Named<Control>(window, "LeftZone");
+        Click(Named<Button>(window, "WideLogButton"));
+        Assert.False(left.IsVisible);
+        Click(Named<Button>(window, "WideLogButton"));
+        Assert.True(left.IsVisible);
+        window.Close();
+    }
+}
