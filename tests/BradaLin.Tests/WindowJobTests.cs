@@ -239,4 +239,24 @@ public class WindowJobTests : IDisposable
         Assert.True(left.IsVisible);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void CardAndVersionButtonsRunTheirOperationForOneItem()
+    {
+        MainWindow window = Started();
+        string output = Path.Combine(Paths.Root, "output");
+        foreach (string result in new[] { "package_archive.json", "vendor_link.json" })
+            File.Delete(Path.Combine(output, result));
+        Click(Opened(window, "winget", "apps", "card_archive_Git.Git"));
+        Until(() => Outcome(window) == "ГОТОВО");
+        Assert.Contains("download_package_id = Git.Git", Log(window));
+        Assert.Contains("Git.Git", File.ReadAllText(Path.Combine(output, "package_archive.json")));
+
+        Opened(window, "drivers", "gpu", "run_gpu_drivers");
+        Until(() => Find(window, "card_link_nvidia-572.16") != null);
+        Click(Find(window, "card_link_nvidia-572.16")!);
+        Until(() => Status(window).StartsWith("Готово:") && Status(window).Contains("572.16"));
+        Assert.Contains("nvidia-572.16", File.ReadAllText(Path.Combine(output, "vendor_link.json")));
+        window.Close();
+    }
 }
