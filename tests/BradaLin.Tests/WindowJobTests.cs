@@ -190,7 +190,7 @@ public class WindowJobTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void SettingsSheetChipsSetTheDownloadsFolder()
+    public void SettingsSheetSetsTheDownloadsFolderLookAndFonts()
     {
         new Settings { Target = "downloads" }.Save();
         MainWindow window = Started();
@@ -208,6 +208,18 @@ public class WindowJobTests : IDisposable
         Click(Chip("DOWNLOADS WINDOWS"));
         Assert.Equal(Paths.Short(Paths.SystemDownloads), target.Text);
         Assert.Equal("downloads", Settings.Load().Target);
+
+        // A look, a font and a size take at once and are kept; the reset button brings the defaults back.
+        Click(Chip("BRITEREL LIGHT"));
+        Assert.Equal(Avalonia.Styling.ThemeVariant.Light, Avalonia.Application.Current!.ActualThemeVariant);
+        Click(Chip("Inter"));
+        Click(Named<StackPanel>(window, "SheetBody").GetLogicalDescendants().OfType<Button>().First(one => (one.Content as string) == "+"));
+        Assert.Equal(13.5, window.FontSize);
+        Assert.Equal(("light", "Inter", 0.5), (Settings.Load().Look, Settings.Load().UiFont, Settings.Load().UiShift));
+        Click(Named<StackPanel>(window, "SheetBody").GetLogicalDescendants().OfType<Button>().First(one => (one.Content as string) == "К УМОЛЧАНИЯМ"));
+        Assert.Equal(13, window.FontSize);
+        Assert.Equal(("codedark", "", 0d), (Settings.Load().Look, Settings.Load().UiFont, Settings.Load().UiShift));
+        Assert.Equal(App.Variant("codedark"), Avalonia.Application.Current!.ActualThemeVariant);
         window.Close();
     }
 
