@@ -7,6 +7,8 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BradaLin.Core;
 
+using static BradaLin.Tests.TestWindow;
+
 namespace BradaLin.Tests;
 
 // The window's frame: language, settings, terminal memory, self-test, error guard, machine badges.
@@ -26,20 +28,6 @@ public class ShellTests : IDisposable
     {
         File.Delete(Settings.FilePath);
         File.Delete(TerminalFile);
-    }
-
-    private static T Named<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
-
-    private static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static void Until(Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.Elapsed < TimeSpan.FromSeconds(30))
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(20);
-        }
     }
 
     [AvaloniaFact]

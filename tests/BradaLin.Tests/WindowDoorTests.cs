@@ -8,6 +8,8 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using BradaLin.Core;
 
+using static BradaLin.Tests.TestWindow;
+
 namespace BradaLin.Tests;
 
 // Issue 3's jobs through the started window, against the worker stand-in.
@@ -27,54 +29,13 @@ public class WindowDoorTests : IDisposable
         File.Delete(Path.Combine(Paths.Config, "terminal.json"));
     }
 
-    static T Named<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
-
-    static Control? Find(Window window, string id) =>
-        window.GetLogicalDescendants().OfType<Control>().FirstOrDefault(one => AutomationProperties.GetAutomationId(one) == id);
-
-    static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    static void Until(Func<bool> done, int seconds = 60)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.Elapsed < TimeSpan.FromSeconds(seconds))
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(20);
-        }
-        Assert.True(done(), "timed out");
-    }
-
-    // The terminal's text, line by line.
-    static string Log(Window window) =>
-        string.Concat(Named<StackPanel>(window, "LogPages").Children.OfType<TextBlock>()
-            .SelectMany(page => page.Inlines ?? []).Select(inline => inline is Run run ? run.Text : "\n"));
-
-    static MainWindow Started()
-    {
-        MainWindow window = new();
-        window.Show();
-        Until(() => Named<TextBlock>(window, "StatusText").Text == "Готово.");
-        return window;
-    }
-
-    static string Outcome(Window window) => Named<TextBlock>(window, "OutcomeText").Text ?? "";
-
-    static void Open(Window window, string section, string page)
-    {
-        Click(Find(window, "section_" + section)!);
-        Until(() => Find(window, "page_" + section + "_" + page) != null);
-        Click(Find(window, "page_" + section + "_" + page)!);
-    }
-
     [AvaloniaFact]
     public void StartShowsWhatTheWorkerDescribes()
     {
         MainWindow window = Started();
         foreach (string id in new[] { "section_winget", "section_drivers", "section_system", "run_self_check", "run_clear_output" })
             Assert.True(Find(window, id) is { IsEnabled: true }, id);
-        Open(window, "drivers", "gpu");
-        Until(() => Find(window, "run_gpu_drivers") != null);
+        Opened(window, "drivers", "gpu", "run_gpu_drivers");
         window.Close();
     }
 
@@ -101,9 +62,7 @@ public class WindowDoorTests : IDisposable
         MainWindow window = Started();
         string result = Path.Combine(Paths.Root, "output", "gpu_drivers.json");
         File.Delete(result);
-        Open(window, "drivers", "gpu");
-        Until(() => Find(window, "run_gpu_drivers") != null);
-        Click(Find(window, "run_gpu_drivers")!);
+        Click(Opened(window, "drivers", "gpu", "run_gpu_drivers"));
         Until(() => Outcome(window) == "ГОТОВО");
         string log = Log(window);
         Assert.Contains("[GUI] gpu_drivers", log);
@@ -118,9 +77,7 @@ public class WindowDoorTests : IDisposable
     public void StopAsksTheWorkerAndTheRunEndsStopped()
     {
         MainWindow window = Started();
-        Open(window, "windows", "edition");
-        Until(() => Find(window, "run_make_answer_file") != null);
-        Click(Find(window, "run_make_answer_file")!);
+        Click(Opened(window, "windows", "edition", "run_make_answer_file"));
         Until(() => Log(window).Contains("step 1 of"));
         Click(Named<Button>(window, "StopButton"));
         Until(() => Outcome(window) == "ОСТАНОВЛЕНО");

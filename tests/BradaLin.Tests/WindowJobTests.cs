@@ -10,6 +10,8 @@ using Avalonia.Threading;
 using BradaLin.Core;
 using BradaLin.Views;
 
+using static BradaLin.Tests.TestWindow;
+
 namespace BradaLin.Tests;
 
 // The window's questions, sheets, terminal pane and start guard, against the worker stand-in.
@@ -29,62 +31,6 @@ public class WindowJobTests : IDisposable
         File.Delete(Settings.FilePath);
         File.Delete(TerminalFile);
     }
-
-    static T Named<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
-
-    static Control? Find(Window window, string id) =>
-        window.GetLogicalDescendants().OfType<Control>().FirstOrDefault(one => AutomationProperties.GetAutomationId(one) == id);
-
-    static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    static void Until(Func<bool> done, int seconds = 60)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.Elapsed < TimeSpan.FromSeconds(seconds))
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(20);
-        }
-        Assert.True(done(), "timed out");
-    }
-
-    // Every text under a control, plain or in runs.
-    static string Texts(Control root) =>
-        string.Join("\n", root.GetLogicalDescendants().OfType<TextBlock>()
-            .Select(one => one.Text + string.Concat((one.Inlines ?? []).OfType<Run>().Select(run => run.Text))));
-
-    static string Log(Window window) => Texts(Named<StackPanel>(window, "LogPages"));
-
-    static string Status(Window window) => Named<TextBlock>(window, "StatusText").Text ?? "";
-
-    static string Outcome(Window window) => Named<TextBlock>(window, "OutcomeText").Text ?? "";
-
-    static MainWindow Started()
-    {
-        MainWindow window = new();
-        window.Show();
-        Until(() => Status(window) == "Готово.");
-        return window;
-    }
-
-    static Control Opened(Window window, string section, string page, string run)
-    {
-        Click(Find(window, "section_" + section)!);
-        Until(() => Find(window, "page_" + section + "_" + page) != null);
-        Click(Find(window, "page_" + section + "_" + page)!);
-        Until(() => Find(window, run) != null);
-        return Find(window, run)!;
-    }
-
-    // The question the window put over itself.
-    static T Dialog<T>(Window window) where T : Window
-    {
-        Until(() => window.OwnedWindows.OfType<T>().Any());
-        return window.OwnedWindows.OfType<T>().First();
-    }
-
-    static void Answer(Window dialog, string button) =>
-        Click(dialog.GetLogicalDescendants().OfType<Button>().First(one => one.Name == button));
 
     [AvaloniaFact]
     public void GateRefusalIsShownAndNothingRuns()
