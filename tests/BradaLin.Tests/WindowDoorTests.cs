@@ -85,27 +85,4 @@ public class WindowDoorTests : IDisposable
         Assert.Contains("===== STOPPED:", Log(window));
         window.Close();
     }
-
-    [AvaloniaFact]
-    public void TypedCommandsShowOnlyTheirOwnOutput()
-    {
-        MainWindow window = Started();
-        TextBox box = Named<TextBox>(window, "CommandBox");
-        Click(Named<Control>(window, "ShellCmd"));
-        box.Text = "echo typed-$((6*7))";
-        Click(Named<Button>(window, "CommandRunButton"));
-        Until(() => Outcome(window) == "ГОТОВО");
-        Assert.Contains("typed-42", Log(window));
-
-        Click(Named<Control>(window, "ShellPwsh"));
-        box.Text = "Write-Output ('ps-' + 6*7); exit 4";
-        Click(Named<Button>(window, "CommandRunButton"));
-        Until(() => Outcome(window) == "ОШИБКА");
-        string log = Log(window);
-        Assert.Contains("ps-42", log);
-        Assert.Contains("код выхода 4", log);
-        Assert.DoesNotContain("[CMD]", log);
-        Assert.DoesNotContain("[EXIT]", log);
-        window.Close();
-    }
 }

@@ -170,22 +170,25 @@ public class WindowJobTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void TerminalQueuesClearsAndWidens()
+    public void TypedCommandsShowOnlyTheirOwnOutputQueueClearAndWiden()
     {
         MainWindow window = Started();
         TextBox box = Named<TextBox>(window, "CommandBox");
         Click(Named<Control>(window, "ShellCmd"));
-        box.Text = "sleep 1; echo first-$((1+1))";
+        box.Text = "sleep 1; echo typed-$((6*7))";
         Click(Named<Button>(window, "CommandRunButton"));
         Until(() => Named<Button>(window, "StopButton").IsVisible);
-        box.Text = "echo second-$((2+2))";
+        // Typed during the run, the PS command waits for it, with its own shell.
+        Click(Named<Control>(window, "ShellPwsh"));
+        box.Text = "Write-Output ('ps-' + 6*7); exit 4";
         Click(Named<Button>(window, "CommandRunButton"));
         Assert.StartsWith("Команда в очереди (1)", Status(window));
-        Until(() => Log(window).Contains("second-4"));
-        Until(() => !Named<Button>(window, "StopButton").IsVisible);
+        Until(() => Outcome(window) == "ОШИБКА");
         string log = Log(window);
-        Assert.True(log.IndexOf("first-2") < log.IndexOf("second-4"), log);
-        Assert.Equal("ГОТОВО", Outcome(window));
+        Assert.True(log.IndexOf("typed-42") < log.IndexOf("ps-42"), log);
+        Assert.Contains("код выхода 4", log);
+        Assert.DoesNotContain("[CMD]", log);
+        Assert.DoesNotContain("[EXIT]", log);
 
         Click(Named<Button>(window, "ClearLogButton"));
         Assert.Equal("", Log(window));
