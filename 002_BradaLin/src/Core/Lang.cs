@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.LogicalTree;
 using Avalonia.Platform;
 
@@ -47,19 +46,6 @@ namespace BradaLin.Core
                         break;
                     case TextBox box:
                         if (box.PlaceholderText is { Length: > 0 } hint) box.PlaceholderText = Word(hint);
-                        break;
-                    case HeaderedItemsControl items when items.Header is string header:
-                        items.Header = Word(header);
-                        break;
-                    case HeaderedSelectingItemsControl items when items.Header is string header:
-                        items.Header = Word(header);
-                        break;
-                    case HeaderedContentControl content when content.Header is string header:
-                        content.Header = Word(header);
-                        if (content.Content is string words) content.Content = Word(words);
-                        break;
-                    case Window window:
-                        if (window.Title is { Length: > 0 } title) window.Title = Word(title);
                         break;
                     case ContentControl content when content.Content is string inside:
                         content.Content = Word(inside);
