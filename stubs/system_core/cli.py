@@ -305,6 +305,14 @@ def set_newest(p, ids):
     write_state("packages.json", state)
 
 
+def fetch(target, name, address):
+    """Stands in for a download: the file NAME in the downloads folder holds the address it came from."""
+    path = os.path.join(target, name)
+    with open(path, "w", encoding="utf-8") as f:
+        f.write(address + "\n")
+    print("downloaded: " + path)
+
+
 def vendor_entry(p, key):
     """(vendor data, version entry, kind) for keys like nvidia-572.16, nvidia-572.16-setup, nvidia-572.16-portable."""
     kind = "link"
@@ -324,17 +332,27 @@ def work(p, node, action, values, target):
     if action == "install_packages":
         set_newest(p, items(values.get("apps")))
     elif action == "package":
-        one = text(values.get("download_package_id"))
-        print("%s of %s" % ("archive" if node["id"] == "package_archive" else "installer", one))
-        set_newest(p, [one])
+        key = text(values.get("download_package_id"))
+        one = {each["id"].lower(): each for each in p["data"]["packages"]}.get(key.lower())
+        if one is None:
+            finish("failed", "unknown package: " + key, 1)
+        kind = "archive" if node["id"] == "package_archive" else "installer"
+        print("%s of %s" % (kind, one["id"]))
+        fetch(target, "%s-%s-%s" % (one["id"], one["newest"], kind), one.get("homepage", ""))
     elif action == "vendor_download":
         for key in items(values.get("driver_versions")):
             data, one, kind = vendor_entry(p, key)
-            print("%s %s %s: %s/%s/%s" % (data["name"], one["version"], kind, data["downloads"], one["version"], kind))
+            address = "%s/%s/%s" % (data["downloads"], one["version"], kind)
+            print("%s %s %s: %s" % (data["name"], one["version"], kind, address))
+            fetch(target, "%s-%s-%s" % (data["name"], one["version"], kind), address)
     elif action == "vendor_link":
-        for key in items(values.get("driver_versions")):
-            data, one, _ = vendor_entry(p, key)
-            print("%s/%s" % (data["downloads"], one["version"]))
+        links = ["%s/%s" % (data["downloads"], one["version"])
+                 for data, one, _ in (vendor_entry(p, key) for key in items(values.get("driver_versions")))]
+        print("\n".join(links))
+        os.makedirs(os.path.join(target, "report"), exist_ok=True)
+        with open(os.path.join(target, "report", "links.txt"), "a", encoding="utf-8") as f:
+            f.write("".join(link + "\n" for link in links))
+        print("links: " + os.path.join(target, "report", "links.txt"))
     elif action == "check_proxy":
         host = text(values.get("proxy_host")).strip()
         if ":" not in host:
