@@ -3,6 +3,8 @@ using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(BradaLin.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One application and one UI dispatcher for every test, as the window has in a run.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace BradaLin.Tests;
 

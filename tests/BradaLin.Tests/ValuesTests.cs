@@ -119,6 +119,30 @@ public class ValuesTests
     }
 
     [Fact]
+    public void AGuestBesideACard_SendsTheHostsFieldsAsTheCardShowsThem()
+    {
+        Page page = PageOf("""
+            { "id": "gpu", "operations": [
+              { "id": "drivers", "fields": [ { "id": "proxy", "kind": "text" },
+                { "id": "versions", "kind": "checkboxes", "options": [ { "value": "a", "default": true }, { "value": "b" } ] } ] },
+              { "id": "one", "beside": "drivers" }, { "id": "lost", "beside": "gone" } ] }
+            """);
+        Values values = new ValueStore(null).Of(page);
+        values.Learn(page.Operations[0].Fields);
+        values.Set(values.Find("proxy")!, "proxy.example.org:3128");
+        Node guest = page.Operations[1];
+        JsonNode sent = JsonNode.Parse(values.ForDoor(guest))!;
+        Assert.Equal("proxy.example.org:3128", (string?)sent["proxy"]);
+        Assert.Equal(new string?[] { "a" }, sent["versions"]!.AsArray().Select(key => (string?)key));
+        Assert.Equal(new Dictionary<string, string> { ["proxy"] = "proxy.example.org:3128" }, values.ChangedOf(guest));
+        // A version's own button: that one version replaces the ticked ones for this run.
+        JsonNode one = JsonNode.Parse(values.ForDoor(guest, "versions", "b"))!;
+        Assert.Equal(new string?[] { "b" }, one["versions"]!.AsArray().Select(key => (string?)key));
+        // A guest whose host is not on the page sends nothing of another card.
+        Assert.Equal("{}", values.ForDoor(page.Operations[2]));
+    }
+
+    [Fact]
     public void TooFew_FindsAVisibleListBelowItsMinimum()
     {
         (_, Node node, Values values) = Learned();

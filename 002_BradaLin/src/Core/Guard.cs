@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 
@@ -9,8 +11,9 @@ namespace BradaLin.Core
     public static class Guard
     {
         private static Action<string>? _told;
-        private static Dispatcher? _watched;
         private static bool _hooked;
+        // Errors already written from the dispatcher; its operation's task brings each back as unobserved.
+        private static readonly ConditionalWeakTable<Exception, string> Written = new();
 
         public static string LogFile => Path.Combine(Paths.ProgramLogs, "window-errors.log");
 
@@ -21,23 +24,18 @@ namespace BradaLin.Core
             set
             {
                 _told = value;
-                if (value == null) return;
-                // Watched per dispatcher: a new UI dispatcher (as between headless tests) is hooked again.
-                if (_watched != Dispatcher.UIThread)
-                {
-                    _watched = Dispatcher.UIThread;
-                    _watched.UnhandledException += (_, e) =>
-                    {
-                        e.Handled = true;
-                        Write("window", e.Exception);
-                        _told?.Invoke(e.Exception.Message);
-                    };
-                }
-                if (_hooked) return;
+                if (value == null || _hooked) return;
                 _hooked = true;
+                Dispatcher.UIThread.UnhandledException += (_, e) =>
+                {
+                    e.Handled = true;
+                    Written.AddOrUpdate(e.Exception, "window");
+                    Write("window", e.Exception);
+                    _told?.Invoke(e.Exception.Message);
+                };
                 TaskScheduler.UnobservedTaskException += (_, e) =>
                 {
-                    Write("task", e.Exception);
+                    if (!e.Exception.InnerExceptions.All(one => Written.TryGetValue(one, out string? _))) Write("task", e.Exception);
                     e.SetObserved();
                 };
                 AppDomain.CurrentDomain.UnhandledException += (_, e) =>

@@ -2,7 +2,7 @@ using Avalonia.Media;
 
 namespace BradaLin.Core;
 
-/// <summary>Card colours by tone, one ink with its rims and washes drawn from it; plain for any tone not named.</summary>
+/// <summary>Card colours by tone, one ink with its rims and washes drawn from it; plain, the look's text ink, for any tone not named.</summary>
 public static class Tones
 {
     public sealed class Look
@@ -23,14 +23,14 @@ public static class Tones
     private static readonly Look Gold = From(0xE0B44C);
     private static readonly Look Latest = From(0x5FBF77);
     private static readonly Look Beta = From(0xE08A4C);
-    private static readonly Look Plain = From(0xC9CED6);
 
     public static Look Of(string tone) => tone switch
     {
         "gold" => Gold,
         "latest" => Latest,
         "beta" => Beta,
-        _ => Plain,
+        // The plain tone is the look's own text ink, so it follows a theme switch.
+        _ => From(((ISolidColorBrush)App.Ink("TextMain")).Color.ToUInt32()),
     };
 
     public static IBrush Installer { get; } = new SolidColorBrush(Color.FromRgb(0x5A, 0xA9, 0xE6));

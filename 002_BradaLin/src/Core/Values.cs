@@ -100,7 +100,7 @@ public sealed class Values(Page? page = null)
         Changed?.Invoke(id);
     }
 
-    // The page's fixed values go first and the node's fields over them; buttons hold no value.
+    // The page's fixed values go first and the fields over them; buttons hold no value.
     private JsonObject Door(Node node, (string Id, string Value)? over)
     {
         JsonObject json = [];
@@ -108,7 +108,7 @@ public sealed class Values(Page? page = null)
         {
             json[id] = JsonNode.Parse(value.GetRawText());
         }
-        foreach (Field field in node.Fields.Where(field => field.Kind is not ("profile_buttons" or "toggle_buttons")))
+        foreach (Field field in Sent(node))
         {
             json[field.Id] = Typed(field.Kind, Get(field));
         }
@@ -122,7 +122,7 @@ public sealed class Values(Page? page = null)
     private Dictionary<string, string> Changes(Node node, (string Id, string Value)? over)
     {
         Dictionary<string, string> changed = [];
-        foreach (Field field in node.Fields.Where(field => field.Kind is not ("profile_buttons" or "toggle_buttons")))
+        foreach (Field field in Sent(node))
         {
             if (Get(field) != DefaultOf(field))
             {
@@ -135,6 +135,12 @@ public sealed class Values(Page? page = null)
         }
         return changed;
     }
+
+    // A node placed beside a card has no fields of its own: it works on its host's, as the card
+    // shows them.
+    private IEnumerable<Field> Sent(Node node) =>
+        ((node.Page ?? page)?.Operations.FirstOrDefault(host => node.Beside.Length > 0 && host.Id == node.Beside)?.Fields ?? [])
+            .Concat(node.Fields).Where(field => field.Kind is not ("profile_buttons" or "toggle_buttons"));
 
     private static JsonNode? Typed(string kind, string value) => kind switch
     {
