@@ -341,7 +341,8 @@ def work(p, node, action, values, target):
         fetch(target, "%s-%s-%s" % (one["id"], one["newest"], kind), one.get("homepage", ""))
     elif action == "vendor_download":
         for key in items(values.get("driver_versions")):
-            data, one, kind = vendor_entry(p, key)
+            # A ticked version without a named file downloads its installer.
+            data, one, kind = vendor_entry(p, key if key.endswith(("-setup", "-portable")) else key + "-setup")
             address = "%s/%s/%s" % (data["downloads"], one["version"], kind)
             print("%s %s %s: %s" % (data["name"], one["version"], kind, address))
             fetch(target, "%s-%s-%s" % (data["name"], one["version"], kind), address)
