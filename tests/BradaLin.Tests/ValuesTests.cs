@@ -187,7 +187,7 @@ public class ValuesTests
     [Fact]
     public void Presets_CarryWhatALoadingListShouldHold_AndLandOnlyWhatItOffers()
     {
-        Values values = new();
+        Values values = new(null);
         List<Field> fields = [Read<Field>("""{ "id": "vendor", "kind": "radio", "default": "amd" }"""),
             Read<Field>("""{ "id": "versions", "kind": "checkboxes", "options_source": "v", "depends_on": ["vendor"] }""")];
         values.Learn(fields);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 
@@ -28,15 +27,6 @@ namespace BradaLin.Core
         public string? Start(ProcessStartInfo start)
         {
             if (_process != null) return Lang.T("уже идёт другая операция");
-            start.UseShellExecute = false;
-            start.CreateNoWindow = true;
-            start.RedirectStandardInput = true;
-            start.RedirectStandardOutput = true;
-            start.RedirectStandardError = true;
-            start.StandardOutputEncoding = Encoding.UTF8;
-            start.StandardErrorEncoding = Encoding.UTF8;
-            start.Environment["PYTHONUNBUFFERED"] = "1";
-            start.Environment["PYTHONIOENCODING"] = "utf-8";
 
             Process process = new() { StartInfo = start };
             try { process.Start(); }

@@ -7,8 +7,6 @@ namespace BradaLin.Core
     /// <summary>The terminal's command history, pinned commands, shell and unsent text, kept between starts.</summary>
     public sealed class TerminalMemory
     {
-        private const int Keep = 200;
-
         private static string FilePath => Path.Combine(Paths.Config, "terminal.json");
 
         public string Last { get; set; } = "";
@@ -30,17 +28,11 @@ namespace BradaLin.Core
 
         public void Save() => JsonFile.Save(FilePath, this);
 
-        /// <summary>A used command moves to the top; the oldest unpinned ones fall off past the limit.</summary>
+        /// <summary>A used command moves to the top.</summary>
         public void Used(string command)
         {
             History.Remove(command);
             History.Insert(0, command);
-            while (History.Count > Keep)
-            {
-                int drop = History.FindLastIndex(one => !Pinned.Contains(one));
-                if (drop < 0) break;
-                History.RemoveAt(drop);
-            }
         }
 
         /// <summary>Pinned commands first, then the rest; each group newest first.</summary>

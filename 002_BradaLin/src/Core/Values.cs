@@ -9,7 +9,7 @@ namespace BradaLin.Core;
 /// list its keys joined with "\n". Values the user set are remembered as such, so a list's own
 /// defaults never replace them.
 /// </summary>
-public sealed class Values(Page? page = null)
+public sealed class Values(Page? page)
 {
     private readonly Dictionary<string, string> _now = [];
     private readonly Dictionary<string, Field> _fields = [];
