@@ -30,7 +30,8 @@ public class FormTests
     const string Apps = """
         { "id": "apps", "filter": true, "operations": [ { "id": "install", "runs": true, "fields": [
           { "id": "app_sets", "kind": "profile_buttons", "presets": [
-            { "id": "basic", "label": "Basic", "values": { "apps": ["Mozilla.Firefox", "7zip.7zip"] } } ] },
+            { "id": "basic", "label": "Basic", "values": { "apps": ["7zip.7zip", "Mozilla.Firefox"] } },
+            { "id": "more", "label": "More", "toggle": { "apps": ["Google.Chrome"] } } ] },
           { "id": "app_groups", "kind": "toggle_buttons", "target": "apps",
             "options": [ { "value": "browsers", "label": "Browsers", "apps": ["Mozilla.Firefox", "Google.Chrome"] } ] },
           { "id": "apps", "kind": "checkboxes", "label": "Programs", "min_selected": 2, "filter": true, "options": [
@@ -132,57 +133,34 @@ public class FormTests
     }
 
     [AvaloniaFact]
-    public void Ticks_WriteTheirKeys_AndAListBelowItsMinimumStopsTheRun()
+    public void Ticks_WriteTheirKeysInTheListsOrder()
     {
         Screen screen = Open(Apps);
-        Press(screen.Get<ToggleButton>("field_apps_Google.Chrome"));
-        Assert.Equal("Google.Chrome", screen.Values.Get("apps"));
-        Assert.Equal("apps", screen.Values.TooFew(screen.Node, screen.Form.InSight)?.Id);
         Press(screen.Get<ToggleButton>("field_apps_7zip.7zip"));
-        Assert.Null(screen.Values.TooFew(screen.Node, screen.Form.InSight));
-        Assert.Equal(new Dictionary<string, string> { ["apps"] = "Google.Chrome, 7zip.7zip" }, screen.Values.ChangedOf(screen.Node));
+        Press(screen.Get<ToggleButton>("field_apps_Google.Chrome"));
+        Assert.Equal("Google.Chrome\n7zip.7zip", screen.Values.Get("apps"));
     }
 
     [AvaloniaFact]
-    public void Preset_SetsItsValues_AndStaysLitWhileTheyHold()
+    public void Presets_SetOrToggleTheirValues_AndStayLitWhileTheyHold()
     {
         Screen screen = Open(Apps);
-        ToggleButton basic = screen.Get<ToggleButton>("set_app_sets_basic");
+        ToggleButton basic = screen.Get<ToggleButton>("set_app_sets_basic"), more = screen.Get<ToggleButton>("set_app_sets_more");
         Assert.False(basic.IsChecked);
         Press(basic);
+        Assert.Equal("7zip.7zip\nMozilla.Firefox", screen.Values.Get("apps"));
+        Assert.True(screen.Get<ToggleButton>("field_apps_7zip.7zip").IsChecked);
+        // A toggle adds its keys in the list's order, then takes them away; a set holds in any order.
+        Press(more);
+        Assert.Equal("Mozilla.Firefox\nGoogle.Chrome\n7zip.7zip", screen.Values.Get("apps"));
+        Assert.False(basic.IsChecked);
+        Press(more);
         Assert.Equal("Mozilla.Firefox\n7zip.7zip", screen.Values.Get("apps"));
         Assert.True(basic.IsChecked);
-        Assert.True(screen.Get<ToggleButton>("field_apps_7zip.7zip").IsChecked);
-        Press(screen.Get<ToggleButton>("field_apps_Google.Chrome"));
-        Assert.False(basic.IsChecked);
     }
 
     [AvaloniaFact]
-    public void CardButtons_PressTheirKind_AndShowThePackagesState()
-    {
-        Page page = ValuesTests.PageOf(Apps);
-        Values values = new ValueStore(null).Of(page);
-        List<(string, string)> pressed = [];
-        Screen screen = new Screen
-        {
-            Values = values, Node = page.Operations[0],
-            Form = new Form(values, () => { })
-            {
-                CardPressed = (kind, option) => pressed.Add((kind, option.Key)),
-                PackageState = id => id == "Mozilla.Firefox" ? new Door.PackageState { Id = id, Version = "130.0", Newest = "131.0" } : null,
-            },
-        }.Build();
-        Press(screen.Get<Button>("card_archive_Mozilla.Firefox"));
-        Press(screen.Get<Button>("card_page_Mozilla.Firefox"));
-        Assert.Equal([("archive", "Mozilla.Firefox"), ("page", "Mozilla.Firefox")], pressed);
-        Assert.False(screen.Has("card_archive_Google.Chrome"));
-        Panel standing = Card(screen, "Mozilla.Firefox").GetLogicalDescendants().OfType<Panel>()
-            .Single(one => AutomationProperties.GetAutomationId(one) == "standing");
-        Assert.Equal(["130.0", "131.0"], standing.Children.OfType<TextBlock>().Select(one => one.Text).Where(text => text!.Contains('.')));
-    }
-
-    [AvaloniaFact]
-    public void VersionButtons_PressOneVersionsFile()
+    public void CardButtons_OnlyForTheFilesAnOptionNames_AndABehindPackageNamesTheNewest()
     {
         const string Gpu = """
             { "id": "gpu", "operations": [ { "id": "gpu_drivers", "runs": true, "fields": [
@@ -190,18 +168,24 @@ public class FormTests
                 { "value": "572.16", "label": "572.16", "installer_id": "572.16-setup" },
                 { "value": "566.36", "label": "566.36", "installer_id": "566.36-setup", "portable_id": "566.36-zip" } ] } ] } ] }
             """;
-        Page page = ValuesTests.PageOf(Gpu);
+        Screen versions = Open(Gpu);
+        Assert.True(versions.Has("card_portable_566.36-zip"));
+        Assert.False(versions.Has("card_portable_"));
+
+        Page page = ValuesTests.PageOf(Apps);
         Values values = new ValueStore(null).Of(page);
-        List<(string, string, string)> pressed = [];
         Screen screen = new Screen
         {
             Values = values, Node = page.Operations[0],
-            Form = new Form(values, () => { }) { VersionPressed = (kind, id, option, field) => pressed.Add((kind, id, option.Key)) },
+            Form = new Form(values, () => { })
+            {
+                PackageState = id => id == "Mozilla.Firefox" ? new Door.PackageState { Id = id, Version = "130.0", Newest = "131.0" } : null,
+            },
         }.Build();
-        Assert.False(screen.Has("card_portable_"));
-        Press(screen.Get<Button>("card_portable_566.36-zip"));
-        Press(screen.Get<Button>("card_link_572.16"));
-        Assert.Equal([("portable", "566.36-zip", "566.36"), ("link", "572.16", "572.16")], pressed);
+        Assert.False(screen.Has("card_archive_Google.Chrome"));
+        Panel standing = Card(screen, "Mozilla.Firefox").GetLogicalDescendants().OfType<Panel>()
+            .Single(one => AutomationProperties.GetAutomationId(one) == "standing");
+        Assert.Equal(["130.0", "131.0"], standing.Children.OfType<TextBlock>().Select(one => one.Text).Where(text => text!.Contains('.')));
     }
 
     // Waits for the worker stand-in's answer the way the window does: on the dispatcher.

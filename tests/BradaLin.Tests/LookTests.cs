@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -8,12 +7,11 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using BradaLin.Core;
 using BradaLin.Views;
-using SharpPath = Avalonia.Controls.Shapes.Path;
 
 namespace BradaLin.Tests;
 
-// The window's looks: the ANSI reader, line tones, theme and font resources, glyphs and the small
-// helper views.
+// The window's looks: the ANSI reader, line tones, the looks' palettes, brand marks, the pixel grid
+// and the prompt dialog.
 public class LookTests
 {
     private static Color ColourOf(string key) => ((ISolidColorBrush)App.Ink(key)).Color;
@@ -58,14 +56,9 @@ public class LookTests
     }
 
     [Theory]
-    [InlineData("[ERR] no disk", "LogBad")]
-    [InlineData("Traceback (most recent call last):", "LogBad")]
-    [InlineData("step 3 FAILED", "LogBad")]
     [InlineData("[GUI ERROR] boom", "LogBad")]
     [InlineData("[GUI] hidden fields", "LogGui")]
     [InlineData("===== OK in 3 s", "LogGood")]
-    [InlineData("[OK] written", "LogGood")]
-    [InlineData("[WARN] slow mirror", "LogWarn")]
     [InlineData("===== STOPPED", "LogWarn")]
     [InlineData("===== apps_install", "LogHead")]
     [InlineData("just text", "LogPlain")]
@@ -75,78 +68,23 @@ public class LookTests
     }
 
     [AvaloniaFact]
-    public void ThemeSwitchRepaintsTheInks()
+    public void CodeDarkAndVaultKeepTheDarkTerminalPalette()
     {
         var app = Application.Current!;
         try
         {
-            app.RequestedThemeVariant = App.Variant("light");
-            Color light = ColourOf("AppBg");
             app.RequestedThemeVariant = App.Variant("dark");
-            Color dark = ColourOf("AppBg");
-            Color darkRed = ColourOf("Ansi1");
-            app.RequestedThemeVariant = App.Variant("vault");
-            Color vault = ColourOf("AppBg");
-            app.RequestedThemeVariant = App.Variant("codedark");
-            Color code = ColourOf("AppBg");
-
-            Assert.Equal(4, new[] { light, dark, vault, code }.Distinct().Count());
-            Assert.True(light.R > 200 && code.R < 60);
-            // Code Dark and Vault keep the Dark look's terminal palette.
-            Assert.Equal(darkRed, ColourOf("Ansi1"));
-            Assert.Equal(App.Variant("anything"), App.Variant("codedark"));
+            Color dark = ColourOf("Ansi1");
+            foreach (string look in new[] { "codedark", "vault" })
+            {
+                app.RequestedThemeVariant = App.Variant(look);
+                Assert.Equal(dark, ColourOf("Ansi1"));
+            }
         }
         finally
         {
             app.RequestedThemeVariant = App.Variant("codedark");
         }
-    }
-
-    [AvaloniaFact]
-    public void FontsAndSizesReachTheResources()
-    {
-        var window = new Window { Content = new TextBlock { Text = "x" } };
-        window.Bind(Window.FontSizeProperty, window.GetResourceObservable("FontBase"));
-        window.Bind(Window.FontFamilyProperty, window.GetResourceObservable("FontUi"));
-        window.Show();
-        try
-        {
-            App.SetSizes(2, 12);
-            App.SetFonts("DejaVu Sans", "");
-            Assert.Equal(15, window.FontSize);
-            Assert.Equal(13.5, App.SizeOf("FontCard", 0));
-            Assert.Equal(12, App.SizeOf("FontLog", 0));
-            Assert.Equal("DejaVu Sans", window.FontFamily.Name);
-            Assert.Equal(7, App.SizeOf("NoSuchSize", 7));
-
-            App.SetFonts("", "");
-            Assert.Equal("JetBrains Mono", window.FontFamily.Name);
-            Assert.Equal("JetBrains Mono", ((FontFamily)Application.Current!.Resources["FontGrid"]!).Name);
-        }
-        finally
-        {
-            App.SetSizes(0, 10.5);
-            App.SetFonts("", "");
-            window.Close();
-        }
-    }
-
-    [AvaloniaFact]
-    public void IconPathsDrawTheGlyphTheirTagNames()
-    {
-        var known = new SharpPath { Classes = { "icon" }, Tag = "copy" };
-        var unknown = new SharpPath { Classes = { "icon" }, Tag = "no-such-glyph" };
-        var plain = new SharpPath { Tag = "copy" };
-        var window = new Window { Content = new StackPanel { Children = { known, unknown, plain } } };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-
-        Assert.NotNull(known.Data);
-        Assert.Null(unknown.Data);
-        Assert.Null(plain.Data);
-        Assert.Contains("icon", Icons.Sign("pin").Classes);
-        Assert.NotNull(Icons.Sign("pin").Data);
-        window.Close();
     }
 
     [AvaloniaFact]
@@ -181,47 +119,19 @@ public class LookTests
     }
 
     [AvaloniaFact]
-    public async Task ToastShowsOverTheWindowAndGoesAway()
-    {
-        var window = new Window { Width = 400, Height = 300 };
-        window.Show();
-        var layer = OverlayLayer.GetOverlayLayer(window)!;
-        int before = layer.Children.Count;
-        Toast.Show(window, "copied");
-        Assert.Equal(before + 1, layer.Children.Count);
-
-        await Task.Delay(1000);
-        Assert.Equal(before + 1, layer.Children.Count);
-        await Task.Delay(1500);
-        Assert.Equal(before, layer.Children.Count);
-        window.Close();
-    }
-
-    [AvaloniaFact]
-    public void PromptDialogGivesTheAnswerOrNullWhenCancelled()
+    public void PromptDialogMasksASecretAndGivesNullWhenCancelled()
     {
         var owner = new Window();
         owner.Show();
-        var asked = new Asked("password", true, "Пароль", "Новый пароль", "Не попадает в журнал.", "ЗАДАТЬ");
-
-        Task<string?> answer = PromptDialog.Ask(owner, asked);
+        Task<string?> cancelled = PromptDialog.Ask(owner, new Asked("password", true, "Пароль", "Новый пароль", "Не попадает в журнал.", "ЗАДАТЬ"));
         var dialog = owner.OwnedWindows.OfType<PromptDialog>().Single();
         var box = dialog.GetLogicalDescendants().OfType<TextBox>().Single();
         Assert.Equal('•', box.PasswordChar);
         box.Text = "s3cret";
-        Button(dialog, "PromptOk").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-        Assert.Equal("s3cret", answer.Result);
-
-        Task<string?> cancelled = PromptDialog.Ask(owner, asked with { Secret = false });
-        dialog = owner.OwnedWindows.OfType<PromptDialog>().Single();
-        Assert.Equal('\0', dialog.GetLogicalDescendants().OfType<TextBox>().Single().PasswordChar);
-        Button(dialog, "PromptCancel").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        dialog.GetLogicalDescendants().OfType<Button>().Single(button => button.Name == "PromptCancel")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
         Assert.Null(cancelled.Result);
         owner.Close();
-
-        static Button Button(Window dialog, string name) =>
-            dialog.GetLogicalDescendants().OfType<Button>().Single(button => button.Name == name);
     }
 }

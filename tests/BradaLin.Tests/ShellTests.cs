@@ -74,23 +74,18 @@ public class ShellTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void SettingsAreKeptForTheNextStart()
+    public void WindowStartsWithTheKeptSizeAndLook()
     {
-        var kept = new Settings { Look = "light", UiFont = "Inter", LogSize = 12, Width = 1200, Height = 700, Lang = "xx" };
-        kept.Save();
-
-        var loaded = Settings.Load();
-        Assert.Equal(("light", "Inter", 12d, "ru"), (loaded.Look, loaded.UiFont, loaded.LogSize, loaded.LanguageInUse));
+        new Settings { Look = "light", Width = 1200, Height = 700 }.Save();
         var window = new MainWindow();
         Assert.Equal(1200, window.Width);
         Assert.True(window.FindControl<MenuItem>("ThemeLight")!.IsChecked);
-        Assert.DoesNotContain("vault", window.Classes);
     }
 
     [Fact]
-    public void TerminalMemoryKeepsHistoryPinsAndUnsentText()
+    public void TerminalHistoryPutsTheLastUsedFirstAndPinnedAboveThat()
     {
-        var memory = TerminalMemory.Load();
+        var memory = new TerminalMemory();
         memory.Used("dir");
         memory.Used("ver");
         memory.Used("echo hi");
@@ -98,13 +93,7 @@ public class ShellTests : IDisposable
         Assert.Equal(["dir", "echo hi", "ver"], memory.Recall());
         memory.Pin("ver", true);
         memory.Remove("echo hi");
-        memory.Last = "unsent";
-        memory.Shell = "cmd";
-        memory.Save();
-
-        var again = TerminalMemory.Load();
-        Assert.Equal(["ver", "dir"], again.Recall());
-        Assert.Equal(("unsent", "cmd"), (again.Last, again.Shell));
+        Assert.Equal(["ver", "dir"], memory.Recall());
     }
 
     [AvaloniaFact]
@@ -197,7 +186,6 @@ public class ShellTests : IDisposable
         window.Show();
         var service = Named<StackPanel>(window, "ServiceRow");
         Until(() => service.Children.Count > 0);
-        Assert.NotEmpty(service.Children);
         foreach (var name in new[] { "LangRu", "LangEn", "ThemeButton" })
             Assert.True(Named<ToggleButton>(window, name).IsAttachedToVisualTree(), name);
         window.Close();

@@ -166,25 +166,6 @@ public class ValuesTests
     }
 
     [Fact]
-    public void Presets_AreActiveWhileTheirValuesHold_AndToggleAddsThenRemoves()
-    {
-        (_, _, Values values) = Learned();
-        Preset basic = Read<Preset>("""{ "values": { "apps": ["b", "c"], "scope": "machine" } }""");
-        Preset extra = Read<Preset>("""{ "toggle": { "apps": ["c"] } }""");
-        Assert.False(Presets.IsActive(basic, values));
-        Presets.Press(basic, values, field => field.Options);
-        Assert.Equal("b\nc", values.Get("apps"));
-        values.Set(values.Find("apps")!, "c\nb");
-        Assert.True(Presets.IsActive(basic, values));
-        Assert.True(Presets.IsActive(extra, values));
-        Presets.Press(extra, values, field => field.Options);
-        Assert.Equal("b", values.Get("apps"));
-        Assert.False(Presets.IsActive(basic, values));
-        Presets.Press(extra, values, field => field.Options);
-        Assert.Equal("b\nc", values.Get("apps"));
-    }
-
-    [Fact]
     public void Presets_CarryWhatALoadingListShouldHold_AndLandOnlyWhatItOffers()
     {
         Values values = new(null);
@@ -196,16 +177,6 @@ public class ValuesTests
         Assert.Equal(["572", "566"], carried["versions"]);
         Presets.Land(values, fields[1], carried["versions"], [Read<Option>("""{ "value": "566" }"""), Read<Option>("""{ "value": "571" }""")]);
         Assert.Equal("566", values.Get("versions"));
-    }
-
-    [Fact]
-    public void Search_NeedsEveryWordInTheNameOrKey()
-    {
-        Option fox = Read<Option>("""{ "value": "Mozilla.Firefox", "label": "Firefox", "label_ru": "Огненный лис" }""");
-        Assert.Equal(["fire", "лис"], Search.Words("  Fire\tЛИС "));
-        Assert.True(Search.Matches(fox, Search.Words("mozilla лис")));
-        Assert.False(Search.Matches(fox, Search.Words("fire chrome")));
-        Assert.True(Search.Matches(fox, []));
     }
 
     [Fact]

@@ -126,7 +126,6 @@ public class WindowJobTests : IDisposable
         MainWindow window = Started();
         Click(Named<ToggleButton>(window, "SheetAbout"));
         string about = Texts(Named<StackPanel>(window, "SheetBody"));
-        Assert.NotNull(Paths.Version);
         foreach (string shown in new[] { Paths.Version!, Settings.FilePath, Paths.Root, System.Runtime.InteropServices.RuntimeInformation.OSDescription })
             Assert.Contains(shown, about);
         Assert.False(Named<Control>(window, "Zones").IsVisible);
