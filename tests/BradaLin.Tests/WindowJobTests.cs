@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -52,6 +53,35 @@ public class WindowJobTests : IDisposable
             window.Close();
         }
         finally { Directory.Delete(empty, true); }
+    }
+
+    [AvaloniaFact]
+    public void FoldersTypedIntoTheDownloadsAndSourceBoxesReachTheRun()
+    {
+        string typed = Directory.CreateTempSubdirectory("bradalin-target-").FullName;
+        try
+        {
+            MainWindow window = Started();
+            void Type(string box, string folder)
+            {
+                Named<TextBox>(window, box).Text = folder;
+                Named<TextBox>(window, box).RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            }
+            Type("TargetBox", typed);
+            Click(Opened(window, "drivers", "gpu", "run_gpu_drivers"));
+            Until(() => Outcome(window) == "ГОТОВО");
+            Assert.True(File.Exists(Path.Combine(typed, "gpu_drivers.json")));
+
+            string missing = Path.Combine(typed, "missing");
+            Type("SourceBox", missing);
+            Click(Opened(window, "windows", "image", "run_inspect_image"));
+            AskDialog dialog = Dialog<AskDialog>(window);
+            Assert.Contains("Папки-источника нет", Texts(dialog));
+            Assert.Contains(missing, Texts(dialog));
+            Answer(dialog, "AskOk");
+            window.Close();
+        }
+        finally { Directory.Delete(typed, true); }
     }
 
     [AvaloniaFact]
