@@ -8,8 +8,6 @@ using Avalonia.Headless.XUnit;
 [assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: AvaloniaTestFramework]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-// One application and one UI dispatcher for every test, as the window has in a run.
-[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace BradaLin.Tests;
 

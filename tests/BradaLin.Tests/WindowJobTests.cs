@@ -242,11 +242,53 @@ public class WindowJobTests : IDisposable
         Assert.Contains("download_package_id = Git.Git", Log(window));
         Assert.Contains("Git.Git", File.ReadAllText(Path.Combine(output, "package_archive.json")));
 
+        // The download page goes to the desktop's browser opener, here the stand-in in bin/.
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Paths.Root, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Click(Find(window, "card_page_Git.Git")!);
+        Until(() => Status(window) == "Открыто: https://www.example.org/git");
+        Assert.EndsWith("https://www.example.org/git\n", File.ReadAllText(Path.Combine(Paths.Root, "state", "opened.txt")));
+
         Opened(window, "drivers", "gpu", "run_gpu_drivers");
         Until(() => Find(window, "card_link_nvidia-572.16") != null);
         Click(Find(window, "card_link_nvidia-572.16")!);
         Until(() => Status(window).StartsWith("Готово:") && Status(window).Contains("572.16"));
         Assert.Contains("nvidia-572.16", File.ReadAllText(Path.Combine(output, "vendor_link.json")));
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void APinnedImageComesBackFirstWhenTheListIsAskedAgain()
+    {
+        string source = Directory.CreateTempSubdirectory("bradalin-images-").FullName;
+        string image = "z_" + Guid.NewGuid().ToString("N") + ".iso";
+        File.WriteAllText(Path.Combine(source, "a.iso"), "");
+        File.WriteAllText(Path.Combine(source, image), "");
+        try
+        {
+            new Settings { Target = "output", SourceFolder = source }.Save();
+            MainWindow window = Started();
+            Opened(window, "windows", "image", "run_inspect_image");
+            Control Opens(string id)
+            {
+                Until(() => Find(window, "field_image_file") is Button);
+                Button list = (Button)Find(window, "field_image_file")!;
+                list.Flyout!.ShowAt(list);
+                Dispatcher.UIThread.RunJobs();
+                Control panel = (Control)((Flyout)list.Flyout).Content!;
+                return panel.GetLogicalDescendants().OfType<Control>().First(one => AutomationProperties.GetAutomationId(one) == id);
+            }
+            // The key of the list's first row, from any control in one of its rows.
+            string FirstRow(Control inList) =>
+                AutomationProperties.GetAutomationId(((Grid)((StackPanel)inList.GetLogicalParent()!.GetLogicalParent()!).Children[0]).Children[1])!;
+            Control pin = Opens("pin_image_file_" + image);
+            Assert.Equal("field_image_file_a.iso", FirstRow(pin));
+            Click(pin);
+            string pins = Path.Combine(Paths.Root, "state", "pins.json");
+            Until(() => File.Exists(pins) && File.ReadAllText(pins).Contains(image));
+            Click(Opens("refresh_image_file"));
+            Assert.Equal("field_image_file_" + image, FirstRow(Opens("field_image_file_" + image)));
+            window.Close();
+        }
+        finally { Directory.Delete(source, true); }
     }
 }
