@@ -218,9 +218,13 @@ def packages(p, args):
     print(json.dumps(packages_state(p), ensure_ascii=False))
 
 
+def package_of(p, key):
+    """The page pack's entry for a package id, any case; None when it knows none."""
+    return {one["id"].lower(): one for one in p["data"]["packages"]}.get(key.lower())
+
+
 def link(p, args):
-    known = {one["id"].lower(): one for one in p["data"]["packages"]}
-    one = known.get(args.package.lower())
+    one = package_of(p, args.package)
     if one is None or not one.get("homepage"):
         fail("no download page known for package: %s" % args.package)
     print(json.dumps({"url": one["homepage"]}))
@@ -313,9 +317,9 @@ def fetch(target, name, address):
     print("downloaded: " + path)
 
 
-def vendor_entry(p, key):
-    """(vendor data, version entry, kind) for keys like nvidia-572.16, nvidia-572.16-setup, nvidia-572.16-portable."""
-    kind = "link"
+def vendor_entry(p, key, kind="link"):
+    """(vendor data, version entry, kind) for keys like nvidia-572.16, nvidia-572.16-setup, nvidia-572.16-portable;
+    a key without a file kind takes the one given."""
     for end in ("-setup", "-portable"):
         if key.endswith(end):
             key, kind = key[:-len(end)], end[1:]
@@ -333,7 +337,7 @@ def work(p, node, action, values, target):
         set_newest(p, items(values.get("apps")))
     elif action == "package":
         key = text(values.get("download_package_id"))
-        one = {each["id"].lower(): each for each in p["data"]["packages"]}.get(key.lower())
+        one = package_of(p, key)
         if one is None:
             finish("failed", "unknown package: " + key, 1)
         kind = "archive" if node["id"] == "package_archive" else "installer"
@@ -342,7 +346,7 @@ def work(p, node, action, values, target):
     elif action == "vendor_download":
         for key in items(values.get("driver_versions")):
             # A ticked version without a named file downloads its installer.
-            data, one, kind = vendor_entry(p, key if key.endswith(("-setup", "-portable")) else key + "-setup")
+            data, one, kind = vendor_entry(p, key, "setup")
             address = "%s/%s/%s" % (data["downloads"], one["version"], kind)
             print("%s %s %s: %s" % (data["name"], one["version"], kind, address))
             fetch(target, "%s-%s-%s" % (data["name"], one["version"], kind), address)
@@ -350,10 +354,11 @@ def work(p, node, action, values, target):
         links = ["%s/%s" % (data["downloads"], one["version"])
                  for data, one, _ in (vendor_entry(p, key) for key in items(values.get("driver_versions")))]
         print("\n".join(links))
-        os.makedirs(os.path.join(target, "report"), exist_ok=True)
-        with open(os.path.join(target, "report", "links.txt"), "a", encoding="utf-8") as f:
+        report = os.path.join(target, "report", "links.txt")
+        os.makedirs(os.path.dirname(report), exist_ok=True)
+        with open(report, "a", encoding="utf-8") as f:
             f.write("".join(link + "\n" for link in links))
-        print("links: " + os.path.join(target, "report", "links.txt"))
+        print("links: " + report)
     elif action == "check_proxy":
         host = text(values.get("proxy_host")).strip()
         if ":" not in host:
