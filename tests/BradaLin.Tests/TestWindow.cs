@@ -13,8 +13,8 @@ static class TestWindow
 {
     public static T Named<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
 
-    public static Control? Find(Window window, string id) =>
-        window.GetLogicalDescendants().OfType<Control>().FirstOrDefault(one => AutomationProperties.GetAutomationId(one) == id);
+    public static Control? Find(Control root, string id) =>
+        root.GetLogicalDescendants().OfType<Control>().FirstOrDefault(one => AutomationProperties.GetAutomationId(one) == id);
 
     public static void Click(Control button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 

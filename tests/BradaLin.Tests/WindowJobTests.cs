@@ -274,8 +274,7 @@ public class WindowJobTests : IDisposable
                 Button list = (Button)Find(window, "field_image_file")!;
                 list.Flyout!.ShowAt(list);
                 Dispatcher.UIThread.RunJobs();
-                Control panel = (Control)((Flyout)list.Flyout).Content!;
-                return panel.GetLogicalDescendants().OfType<Control>().First(one => AutomationProperties.GetAutomationId(one) == id);
+                return Find((Control)((Flyout)list.Flyout).Content!, id)!;
             }
             // The key of the list's first row, from any control in one of its rows.
             string FirstRow(Control inList) =>
