@@ -220,7 +220,11 @@ public partial class MainWindow
     }
 
     /// <summary>Картинка бренда из ресурсов программы.</summary>
-    private static Bitmap Brand(string file) => new(AssetLoader.Open(new Uri($"avares://BradaLin/Assets/brand/{file}")));
+    private static Bitmap Brand(string file)
+    {
+        using var stream = AssetLoader.Open(new Uri($"avares://BradaLin/Assets/brand/{file}"));
+        return new Bitmap(stream);
+    }
 
     /// <summary>Уменьшенное лого сглаживается с высоким качеством.</summary>
     private static Image Sharp(Image image)

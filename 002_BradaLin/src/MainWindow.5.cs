@@ -165,9 +165,11 @@ public partial class MainWindow : Window {
     FillSheet();
   }
 
-  private static Bitmap Brand(string file) =>
-      new(AssetLoader.Open(new Uri(
-          $"avares://{nameof(BradaLin)}/Assets/brand/{file}")));
+  private static Bitmap Brand(string file) {
+    using var stream = AssetLoader.Open(new Uri(
+        $"avares://{nameof(BradaLin)}/Assets/brand/{file}"));
+    return new Bitmap(stream);
+  }
 
   private static Image Sharp(Image image) {
     RenderOptions.SetBitmapInterpolationMode(
