@@ -2,7 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using SharpPath = Avalonia.Controls.Shapes.Path;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BradaLin.Core;
 
@@ -30,9 +30,9 @@ public static class Icons
     public static Geometry? Glyph(string name) =>
         Known.Contains(name) ? Geometry.Parse(Blank) : null;
 
-    public static SharpPath Sign(string name)
+    public static Path Sign(string name)
     {
-        SharpPath sign = new() { Data = Glyph(name) };
+        Path sign = new() { Data = Glyph(name) };
         sign.Classes.Add("icon");
         return sign;
     }

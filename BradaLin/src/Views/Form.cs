@@ -9,7 +9,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using SharpPath = Avalonia.Controls.Shapes.Path;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace BradaLin.Views;
 
@@ -24,7 +24,7 @@ public sealed class Form
     private readonly Values _values;
     private readonly Action _rebuild;
     private readonly Action<string> _heard;
-    private readonly Dictionary<string, List<Action>> _cells = [];
+    private readonly Dictionary<string, List<Action>> _painters = [];
     private readonly HashSet<string> _shaping = [];
     private readonly ListMemory _lists = new();
     private readonly HashSet<string> _asking = [];
@@ -53,13 +53,13 @@ public sealed class Form
                 _rebuild();
                 return;
             }
-            if (!_cells.TryGetValue(id, out List<Action>? cell))
+            if (!_painters.TryGetValue(id, out List<Action>? painters))
             {
                 return;
             }
             // The list is copied because a painter may register further painters for the same id
             // while it runs, and changing a List during foreach throws.
-            foreach (Action repaint in cell.ToArray())
+            foreach (Action repaint in painters.ToArray())
             {
                 repaint();
             }
@@ -73,7 +73,7 @@ public sealed class Form
     // them against state that no longer exists.
     public void Forget()
     {
-        _cells.Clear();
+        _painters.Clear();
         _shaping.Clear();
         _sifters.Clear();
         // Bumping the build number lets the background filler in Groups notice that its screen is
@@ -96,9 +96,9 @@ public sealed class Form
             _pageQuery = value;
             // Copied for the same reason as the painters: a sift can lead to Shown and Stack, and
             // nothing here may grow the list while it is walked.
-            foreach (Action sorted in _sifters.ToArray())
+            foreach (Action sift in _sifters.ToArray())
             {
-                sorted();
+                sift();
             }
         }
     }
@@ -125,17 +125,17 @@ public sealed class Form
     /// </summary>
     private void Watch(Field field, Action repaint)
     {
-        if (!_cells.TryGetValue(field.Id, out List<Action>? cell))
+        if (!_painters.TryGetValue(field.Id, out List<Action>? painters))
         {
-            _cells[field.Id] = cell = [];
+            _painters[field.Id] = painters = [];
         }
-        cell.Add(repaint);
+        painters.Add(repaint);
         repaint();
     }
 
     private static string Upper(string text) => text.ToUpper(CultureInfo.CurrentCulture);
 
-    // hidden_field beats visible_field; both are programmer-written, so a contradictory pair is
+    // hidden_when beats visible_when; both are programmer-written, so a contradictory pair is
     // a bug in window.json rather than a user error.
     public bool InSight(Field field)
     {
@@ -167,25 +167,25 @@ public sealed class Form
         _values.Learn(node.Fields);
         // Every id a condition, a dynamic list or a preset's visibility reads is marked as
         // shaping, so a change to it rebuilds the screen even when no control on it shows that id.
-        foreach (Field form in node.Fields)
+        foreach (Field field in node.Fields)
         {
-            if (form.VisibleWhen is not null)
+            if (field.VisibleWhen is not null)
             {
-                Shapes(form.VisibleWhen.Keys);
+                Shapes(field.VisibleWhen.Keys);
             }
-            if (form.HiddenWhen is not null)
+            if (field.HiddenWhen is not null)
             {
-                Shapes(form.HiddenWhen.Keys);
+                Shapes(field.HiddenWhen.Keys);
             }
-            if (form.Dynamic)
+            if (field.Dynamic)
             {
-                Shapes(form.DependsOn);
+                Shapes(field.DependsOn);
             }
-            foreach (Preset bring in form.Presets)
+            foreach (Preset preset in field.Presets)
             {
-                if (bring.VisibleWhen is not null)
+                if (preset.VisibleWhen is not null)
                 {
-                    Shapes(bring.VisibleWhen.Keys);
+                    Shapes(preset.VisibleWhen.Keys);
                 }
             }
         }
@@ -312,10 +312,10 @@ public sealed class Form
         static bool Heads(Field field) =>
             field.Kind is "radio" or "select" && field.View != "dropdown" && field.Name.Length > 0;
         int half = fields.Count < 2 ? fields.Count : (fields.Count + 1) / 2;
-        bool stacked = half < fields.Count;
+        bool split = half < fields.Count;
         // The heading is taken only when the first field of each column can carry one, so the two
         // columns never mix one heading with one plain caption.
-        took = heads && Heads(fields[0]) && (!stacked || Heads(fields[half]));
+        took = heads && Heads(fields[0]) && (!split || Heads(fields[half]));
         List<Control> cells = [];
         for (int index = 0; index < fields.Count; index++)
         {
@@ -371,11 +371,11 @@ public sealed class Form
         }, Border.BackgroundProperty, "SepInk");
         // Columns are left, a 21-wide gap holding the rule, then right; the second row is used
         // only when the right column drops below the left.
-        Grid obeys = new Grid { ColumnDefinitions = new ColumnDefinitions("*,21,*"), RowDefinitions = new RowDefinitions("Auto,Auto") };
+        Grid layout = new Grid { ColumnDefinitions = new ColumnDefinitions("*,21,*"), RowDefinitions = new RowDefinitions("Auto,Auto") };
         Grid.SetColumn(rule, 1);
-        obeys.Children.Add(left);
-        obeys.Children.Add(rule);
-        obeys.Children.Add(right);
+        layout.Children.Add(left);
+        layout.Children.Add(rule);
+        layout.Children.Add(right);
         // Null means no layout has been applied yet, so the first Shape call always sets the grid.
         bool? wide = null;
         void Shape(double width)
@@ -397,8 +397,8 @@ public sealed class Form
         // The grid starts in the wide layout before its first measure; a narrower window moves it
         // at the first SizeChanged.
         Shape(TwoColumnsFrom);
-        obeys.SizeChanged += (_, e) => Shape(e.NewSize.Width);
-        return obeys;
+        layout.SizeChanged += (_, e) => Shape(e.NewSize.Width);
+        return layout;
     }
 
     /// <summary>
@@ -570,15 +570,15 @@ public sealed class Form
     private static (bool Starred, string Name) Starred(string name) =>
         !name.Contains('★') ? (false, name) : (true, Regex.Replace(name, @"\s*★\s*", " ").Trim());
 
-    private static SharpPath Star(IBrush ink)
+    private static Path Star(IBrush ink)
     {
-        SharpPath star = Icons.Sign("star");
+        Path star = Icons.Sign("star");
         star.Stroke = ink;
         star.Fill = ink;
         return star;
     }
 
-    private static Border TickBox() => new() { Classes = { "tickbox" }, Child = new SharpPath { Classes = { "tick" }, Data = Tick } };
+    private static Border TickBox() => new() { Classes = { "tickbox" }, Child = new Path { Classes = { "tick" }, Data = Tick } };
 
     private static Control Faced(string text) => new StackPanel
     {
@@ -701,7 +701,7 @@ public sealed class Form
         // readable even after the list changed.
         string Naming(string key) => options.FirstOrDefault(option => !option.Header && option.Key == key)?.Name ?? key;
         TextBlock face = new() { TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
-        SharpPath chevron = Icons.Sign("chevron-down");
+        Path chevron = Icons.Sign("chevron-down");
         chevron.Margin = new Thickness(8, 0, 0, 0);
         Grid.SetColumn(chevron, 1);
         Button button = new()
@@ -747,7 +747,7 @@ public sealed class Form
                 Grid row = new() { Classes = { "dropline" }, ColumnDefinitions = new ColumnDefinitions("Auto,*") };
                 if (field.Pins.Length > 0 && option.Key.Length > 0)
                 {
-                    SharpPath pin = Icons.Sign("pin");
+                    Path pin = Icons.Sign("pin");
                     Button mark = new() { Classes = { "cardicon" }, Content = pin };
                     if (option.Pinned)
                     {
@@ -922,13 +922,13 @@ public sealed class Form
             return null;
         }
         StackPanel row = new() { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        void one(bool has, string kind, string sign, IBrush ink, string what)
+        void AddButton(bool has, string kind, string sign, IBrush ink, string what)
         {
             if (!has)
             {
                 return;
             }
-            SharpPath glyph = Icons.Sign(sign);
+            Path glyph = Icons.Sign(sign);
             glyph.Stroke = ink;
             Button button = new() { Classes = { "cardicon" }, Content = glyph };
             ToolTip.SetTip(button, option.Key + " — " + Lang.T(what));
@@ -938,9 +938,9 @@ public sealed class Form
             button.Click += (_, _) => CardPressed?.Invoke(kind, option);
             row.Children.Add(button);
         }
-        one(option.Installer, "installer", "file-down", Tones.Installer, "Скачать установщик в папку загрузок, ничего не устанавливая.");
-        one(option.Archive, "archive", "archive", Tones.Archive, "Скачать zip-архив или портативную сборку в папку загрузок; установка не выполняется.");
-        one(option.Page, "page", "external-link", Tones.PageLink, "Открыть страницу загрузки программы.");
+        AddButton(option.Installer, "installer", "file-down", Tones.Installer, "Скачать установщик в папку загрузок, ничего не устанавливая.");
+        AddButton(option.Archive, "archive", "archive", Tones.Archive, "Скачать zip-архив или портативную сборку в папку загрузок; установка не выполняется.");
+        AddButton(option.Page, "page", "external-link", Tones.PageLink, "Открыть страницу загрузки программы.");
         return row;
     }
 
@@ -950,7 +950,7 @@ public sealed class Form
     {
         (string installer, string portable) = VersionCard.Files(option, namesFiles);
         StackPanel row = new() { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        void one(string kind, string id, string sign, IBrush ink, string what)
+        void AddButton(string kind, string id, string sign, IBrush ink, string what)
         {
             // A version without a file of this kind leaves a 22-wide gap when the list names
             // files, so the icons of every card stay in the same columns.
@@ -962,7 +962,7 @@ public sealed class Form
                 }
                 return;
             }
-            SharpPath glyph = Icons.Sign(sign);
+            Path glyph = Icons.Sign(sign);
             glyph.Stroke = ink;
             Button button = new() { Classes = { "cardicon" }, Content = glyph };
             ToolTip.SetTip(button, Lang.T(what));
@@ -970,10 +970,10 @@ public sealed class Form
             button.Click += (_, _) => VersionPressed?.Invoke(kind, id, option, field);
             row.Children.Add(button);
         }
-        one("installer", installer, "file-down", Tones.Installer, "Скачать установщик этой версии в папку загрузок: одна сборка, отметки списка не меняются.");
-        one("portable", portable, "archive", Tones.Archive, "Скачать портативную сборку или zip этой версии в папку загрузок: одна сборка, отметки списка не меняются.");
+        AddButton("installer", installer, "file-down", Tones.Installer, "Скачать установщик этой версии в папку загрузок: одна сборка, отметки списка не меняются.");
+        AddButton("portable", portable, "archive", Tones.Archive, "Скачать портативную сборку или zip этой версии в папку загрузок: одна сборка, отметки списка не меняются.");
         // The link button is keyed by the option key itself, so every version card always has one.
-        one("link", option.Key, "external-link", Tones.PageLink, "Только ссылка на файл этой версии: в терминал и в report\\links.txt, ничего не скачивается.");
+        AddButton("link", option.Key, "external-link", Tones.PageLink, "Только ссылка на файл этой версии: в терминал и в report\\links.txt, ничего не скачивается.");
         return row;
     }
 
@@ -1103,7 +1103,7 @@ public sealed class Form
         // Estimated card width in pixels: padding, name length times an average glyph width for
         // the font size, 22 per icon and 26 more; 20 characters at 11.5 with 2 icons is about 20 +
         // 128 + 44 + 26 = 218.
-        double line(double points) => 20 + longest * (lines || versions ? points * 0.612 : 6.4 * points / 11.5) + signs * 22 + 26;
+        double cardWidth(double points) => 20 + longest * (lines || versions ? points * 0.612 : 6.4 * points / 11.5) + signs * 22 + 26;
         List<(Panel Row, Grid Card, Border Rule)> sheets = [];
         List<(Border Card, ToggleButton Tick, TextBlock Caption)> cards = [];
         List<Border> blocks = [];
@@ -1111,7 +1111,7 @@ public sealed class Form
         StackPanel leftStack = new();
         StackPanel rightStack = new();
         Grid.SetColumn(rightStack, 2);
-        Grid cards2 = new() { ColumnDefinitions = new ColumnDefinitions("*,4,*"), Children = { leftStack, rightStack } };
+        Grid stacks = new() { ColumnDefinitions = new ColumnDefinitions("*,4,*"), Children = { leftStack, rightStack } };
         int columns = 1;
         bool smaller = false, wraps = false, pair = false;
         bool? stacked = null;
@@ -1151,13 +1151,10 @@ public sealed class Form
             // The rule between two card columns is drawn only for long names in an ungrouped list
             // laid in exactly two columns.
             bool rules = lines && !grouped && columns == 2;
-            foreach ((Panel Row, Grid Card, Border Rule) sheet in sheets)
+            foreach ((Panel row, Grid card, Border rule) in sheets)
             {
-                Panel row = sheet.Row;
-                Grid card = sheet.Card;
-                Border rule = sheet.Rule;
                 Lay(card, columns);
-                rule.IsVisible = rules && card.Children.Count(cardOfX => cardOfX.IsVisible) > 1;
+                rule.IsVisible = rules && card.Children.Count(child => child.IsVisible) > 1;
                 // The negative right margin takes back the RuledGap left after the last column, so
                 // ruled rows keep the same outer edge as unruled ones.
                 row.Margin = rules ? new Thickness(0, 0, -9, 0) : new Thickness();
@@ -1209,7 +1206,7 @@ public sealed class Form
                 double column = (pairNow ? (inner - 4) / 2 : inner) - 14;
                 if (!lines)
                 {
-                    count = Math.Clamp((int)(column / line(usual)), 1, 4);
+                    count = Math.Clamp((int)(column / cardWidth(usual)), 1, 4);
                 }
                 else
                 {
@@ -1217,21 +1214,21 @@ public sealed class Form
                     // names one line smaller fit at both widths, and one driver at a time gets
                     // the whole width before anything is shortened.
                     count = 1;
-                    smallerNow = column < line(usual);
-                    wrapsNow = column < line(usual - 1);
+                    smallerNow = column < cardWidth(usual);
+                    wrapsNow = column < cardWidth(usual - 1);
                 }
             }
             else if (!lines)
             {
                 // Short names fit as many cards as the width allows, from 1 to 4: with an inner
                 // width of 700 and cards of 218, three columns.
-                count = Math.Clamp((int)(inner / line(usual)), 1, 4);
+                count = Math.Clamp((int)(inner / cardWidth(usual)), 1, 4);
             }
-            else if (inner >= 2 * line(usual))
+            else if (inner >= 2 * cardWidth(usual))
             {
                 count = 2;
             }
-            else if (inner >= 2 * line(usual - 1))
+            else if (inner >= 2 * cardWidth(usual - 1))
             {
                 count = 2;
                 smallerNow = true;
@@ -1295,7 +1292,7 @@ public sealed class Form
                 // themselves are placed in it later by Stack.
                 if (blocks.Count == 0)
                 {
-                    box.Children.Add(cards2);
+                    box.Children.Add(stacks);
                 }
                 Border sheet = new() { Classes = { "grp", "inner" }, Child = given };
                 band = sheet;
@@ -1315,16 +1312,16 @@ public sealed class Form
                 sheets.Add((body, under, rule));
             }
             Tones.Look look = Tones.Of(option.Tone.Length > 0 ? option.Tone : "plain");
-            Border box2 = TickBox();
-            box2.BorderBrush = look.BoxRim;
-            box2.Background = look.Box;
+            Border tickBox = TickBox();
+            tickBox.BorderBrush = look.BoxRim;
+            tickBox.Background = look.Box;
             (bool starred, string ownName) = Starred(option.Name);
             TextBlock caption = new() { Text = ownName, Foreground = look.Ink, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(7, 0, 0, 0) };
             Grid.SetColumn(caption, 2);
-            Grid mark = new() { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*"), Children = { box2, caption } };
+            Grid mark = new() { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*"), Children = { tickBox, caption } };
             if (starred)
             {
-                SharpPath star = Star(look.Ink);
+                Path star = Star(look.Ink);
                 star.Margin = new Thickness(7, 0, 0, 0);
                 Grid.SetColumn(star, 1);
                 mark.Children.Add(star);
@@ -1338,12 +1335,12 @@ public sealed class Form
                 ToolTip.SetTip(tick, tip);
             }
             ticks.Add((tick, option.Key));
-            Grid under2 = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-            under2.Children.Add(tick);
+            Grid cardBody = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+            cardBody.Children.Add(tick);
             if ((versions ? VersionButtons(field, option, namesFiles) : CardButtons(option)) is { } cardButtons)
             {
                 Grid.SetColumn(cardButtons, 1);
-                under2.Children.Add(cardButtons);
+                cardBody.Children.Add(cardButtons);
             }
             // A package card says what the inventory knows of it: the version installed, and the newest when behind.
             if (!versions && (option.Installer || option.Archive || option.Page) && PackageState?.Invoke(option.Key) is { Version.Length: > 0 } state)
@@ -1361,20 +1358,20 @@ public sealed class Form
                     standing.Children.Add(word);
                 }
                 AutomationProperties.SetAutomationId(standing, "standing");
-                under2.RowDefinitions = new RowDefinitions("Auto,Auto");
+                cardBody.RowDefinitions = new RowDefinitions("Auto,Auto");
                 Grid.SetRow(standing, 1);
                 Grid.SetColumnSpan(standing, 2);
-                under2.Children.Add(standing);
+                cardBody.Children.Add(standing);
             }
-            Border card = new() { Classes = { "ptile" }, Child = under2, BorderBrush = look.Rim, Background = look.Wash };
+            Border card = new() { Classes = { "ptile" }, Child = cardBody, BorderBrush = look.Rim, Background = look.Wash };
             void Painted()
             {
                 bool on = tick.IsChecked == true;
                 bool overThis = card.IsPointerOver;
                 card.BorderBrush = on ? look.RimOn : overThis ? look.RimOver : look.Rim;
                 card.Background = on ? look.WashOn : overThis ? look.WashOver : look.Wash;
-                box2.BorderBrush = on ? look.FillRim : look.BoxRim;
-                box2.Background = on ? look.Fill : look.Box;
+                tickBox.BorderBrush = on ? look.FillRim : look.BoxRim;
+                tickBox.Background = on ? look.Fill : look.Box;
             }
             tick.IsCheckedChanged += (_, _) => Painted();
             card.PointerEntered += (_, _) => Painted();
@@ -1468,15 +1465,15 @@ public sealed class Form
         // group sheet is shown when one of its cards is.
         void sift()
         {
-            string[] visible = Search.Words(_queries.GetValueOrDefault(field.Id, ""));
-            string[] things = Search.Words(_pageQuery);
+            string[] ownWords = Search.Words(_queries.GetValueOrDefault(field.Id, ""));
+            string[] pageWords = Search.Words(_pageQuery);
             HashSet<Border> inBlock = [];
             bool shown = false;
-            foreach ((Border card, Option one, Border sheet) in faces)
+            foreach ((Border card, Option option, Border sheet) in faces)
             {
-                bool cares = Search.Matches(one, visible) && Search.Matches(one, things);
-                card.IsVisible = cares;
-                if (cares)
+                bool matches = Search.Matches(option, ownWords) && Search.Matches(option, pageWords);
+                card.IsVisible = matches;
+                if (matches)
                 {
                     shown = true;
                     if (sheet is not null)
@@ -1493,7 +1490,7 @@ public sealed class Form
             Shown();
             // Under a page search, a list with no matching card is hidden entirely; with only its
             // own search set it stays, so its search box remains reachable.
-            block.IsVisible = shown || things.Length == 0;
+            block.IsVisible = shown || pageWords.Length == 0;
         }
 
         void publish()
@@ -1511,7 +1508,7 @@ public sealed class Form
             object face = Upper(ownName);
             if (starred)
             {
-                SharpPath star = Icons.Sign("star");
+                Path star = Icons.Sign("star");
                 Ui.Ink(Ui.Ink(star, Avalonia.Controls.Shapes.Shape.StrokeProperty, "AmberInk"), Avalonia.Controls.Shapes.Shape.FillProperty, "AmberInk");
                 face = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { star, new TextBlock { Text = Upper(ownName) } } };
             }
@@ -1825,12 +1822,12 @@ public sealed class Form
             Presets.Land(_values, field, carried, options);
             return;
         }
-        List<string> heard = [.. options.Where(option => option.Default && !option.Header).Select(option => option.Key)];
-        if (heard.Count > 0)
+        List<string> defaults = [.. options.Where(option => option.Default && !option.Header).Select(option => option.Key)];
+        if (defaults.Count > 0)
         {
             // Defaults are offered, not set, so Values decides whether a value already chosen
             // stays.
-            _values.Offer(field, string.Join('\n', heard));
+            _values.Offer(field, string.Join('\n', defaults));
         }
     }
 
