@@ -414,7 +414,7 @@ public partial class MainWindow
             _runner.Stop();
             return;
         }
-        _killTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
+        _killTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(StopWaitSeconds) };
         _killTimer.Tick += (_, _) =>
         {
             _killTimer?.Stop();
@@ -610,7 +610,7 @@ public partial class MainWindow
         else return;
         // Sheet texts are written in Russian and translated in place for other languages.
         if (Lang.Code != "ru") Lang.Walk(SheetBody);
-        CentreWords();
+        SnapToPixels();
     }
 
     void Add(Control control) => (_into ?? SheetBody).Children.Add(control);

@@ -46,7 +46,7 @@ namespace BradaLin
                 && !root.StartsWith("\\\\")
                 && !string.Equals(root, system, StringComparison.OrdinalIgnoreCase);
             Tell(_targetDrive, other ? SystemInfo.Drive(root, russian, true) : null);
-            CentreWords();
+            SnapToPixels();
         }
 
         private static string Upper(string text)

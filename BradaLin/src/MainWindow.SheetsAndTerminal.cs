@@ -173,7 +173,7 @@ public partial class MainWindow
         App.SetFonts(_settings.UiFont, _settings.LogFont);
         App.SetSizes(_settings.UiShift, _settings.LogSize);
         OutdateAll(false);
-        CentreWords();
+        SnapToPixels();
     }
 
     /// <summary>Папка, куда всё скачивается, если операция не назвала другую.</summary>
@@ -256,13 +256,12 @@ public partial class MainWindow
     /// <summary>Лист «о программе»: лого, версии, папки и автор.</summary>
     private void FillAbout()
     {
-        var children = SheetBody.Children;
         var logo = new Image
         {
             Source = Brand(_settings.Look == "light" ? "Briterel_Logo_Light_1600.png" : "Briterel_Logo_Dark_1600.png"),
             Height = 56, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 10),
         };
-        children.Add(Sharp(logo));
+        SheetBody.Children.Add(Sharp(logo));
 
         Head("Get Tools");
         Note("Всё, что ставится и скачивается на машину с Windows, из одного окна: пакеты WinGet, образ Windows, системные утилиты, утилиты для железа, драйверы, программы для монтажа и графики. Портативная: всё своё хранит рядом с собой.");

@@ -77,7 +77,7 @@ public partial class MainWindow : Window
     private Panel? _into;
 
     private TerminalMemory _commands = new TerminalMemory();
-    private readonly Queue<(string Text, string Kind)> _queued = new Queue<(string Text, string Kind)>();
+    private readonly Queue<(string Shell, string Command)> _queued = new Queue<(string Shell, string Command)>();
     private int _recall = -1;
     private string _typed = "";
 
@@ -87,8 +87,8 @@ public partial class MainWindow : Window
         // and language are in force when the controls are first built.
         _settings = Settings.Load();
         Lang.Set(_settings.LanguageInUse);
-        Application? o = Application.Current;
-        if (o != null) o.RequestedThemeVariant = App.Variant(_settings.Look);
+        Application? app = Application.Current;
+        if (app != null) app.RequestedThemeVariant = App.Variant(_settings.Look);
 
         InitializeComponent();
         // Stored size is applied only when it meets the window minimum, so a zero or shrunken

@@ -135,9 +135,9 @@ public partial class MainWindow : Window
         // closure captures the variable, not its current null value.
         var form = new Form(_store.Of(page), () => Outdated(view!))
         {
-            CardPressed = (title, option) => PressCard(title, option),
-            VersionPressed = (shape, value, option, field) => PressVersion(shape, value, option, field),
-            Grown = CentreWords,
+            CardPressed = (kind, option) => PressCard(kind, option),
+            VersionPressed = (kind, id, option, field) => PressVersion(kind, id, option, field),
+            Grown = SnapToPixels,
             Folders = () => (Core.Door.SourceOf(page, _source), _target),
             PackageState = id => _packageInventory.GetValueOrDefault(id),
         };
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
         BandHost.IsVisible = view.Bands != null;
         PageBar.IsVisible = BandHost.IsVisible;
         ApplyBusy();
-        CentreWords();
+        SnapToPixels();
     }
 
     void RebuildSoon()
@@ -285,24 +285,24 @@ public partial class MainWindow : Window
         view.HasBar = false; view.BarTitle = ""; view.Bands = null;
         // Only cards that have fields or guests count toward the single-card case; buttons-only
         // hosts are grouped below instead.
-        var children = page.Cards().Where(card => card.Item1.Fields.Count > 0 || card.Item2.Count > 0).ToList();
+        var filled = page.Cards().Where(card => card.Item1.Fields.Count > 0 || card.Item2.Count > 0).ToList();
         // With exactly one real card its controls move into the page's action bar instead of a
         // bordered card.
-        var sole = children.Count == 1 ? children[0].Item1 : null;
-        var nameless = new Dictionary<string, WrapPanel>();
+        var sole = filled.Count == 1 ? filled[0].Item1 : null;
+        var blocks = new Dictionary<string, WrapPanel>();
         foreach (var (host, guests) in page.Cards())
         {
             if (host.Fields.Count > 0 || guests.Count > 0) view.Cards.Children.Add(Card(view, host, guests, ReferenceEquals(host, sole)));
             else
             {
-                var inventory = host.BlockName.Length > 0 ? host.BlockName : page.Name;
+                var blockName = host.BlockName.Length > 0 ? host.BlockName : page.Name;
                 // Hosts without fields share one ribbon per block name, falling back to the page
                 // name, so their run buttons appear together in one card.
-                if (!nameless.TryGetValue(inventory, out var ribbon))
+                if (!blocks.TryGetValue(blockName, out var ribbon))
                 {
-                    nameless[inventory] = ribbon = new WrapPanel { Orientation = Orientation.Horizontal };
+                    blocks[blockName] = ribbon = new WrapPanel { Orientation = Orientation.Horizontal };
                     view.Cards.Children.Add(new Border { Classes = { "card" }, Padding = new Thickness(10, 8, 8, 4),
-                        Child = new StackPanel { Children = { new TextBlock { Classes = { "blockname" }, Text = inventory, Margin = new Thickness(0, 0, 0, 8) }, ribbon } } });
+                        Child = new StackPanel { Children = { new TextBlock { Classes = { "blockname" }, Text = blockName, Margin = new Thickness(0, 0, 0, 8) }, ribbon } } });
                 }
                 ribbon.Children.Add(RunButton(view, host, true));
             }
@@ -316,14 +316,14 @@ public partial class MainWindow : Window
         view.Stale = false; view.Form.Lazy = true; _builtIn = stopwatch.Elapsed.TotalMilliseconds;
     }
 
-    void CentreWords() => Dispatcher.UIThread.Post(() => PixelGrid.Adopt(this), DispatcherPriority.Loaded);
+    void SnapToPixels() => Dispatcher.UIThread.Post(() => PixelGrid.Adopt(this), DispatcherPriority.Loaded);
 
     Control Card(PageView view, Node host, List<Node> guests, bool alone)
     {
         // Button-style fields are left out of reset since they hold no value to restore.
-        var within = host.Fields.Where(field => field.Kind is not ("profile_buttons" or "toggle_buttons")).ToList();
-        var inventory = host.BlockName.Length > 0 ? host.BlockName : view.Page.Name;
-        var into = new List<Button>();
+        var fields = host.Fields.Where(field => field.Kind is not ("profile_buttons" or "toggle_buttons")).ToList();
+        var blockName = host.BlockName.Length > 0 ? host.BlockName : view.Page.Name;
+        var buttons = new List<Button>();
         foreach (var node in guests.Append(host))
         {
             if (node.VisibleWhen is { } when)
@@ -333,37 +333,37 @@ public partial class MainWindow : Window
                 view.Form.Shapes(when.Keys);
                 if (!view.Form.InSight(when)) continue;
             }
-            into.Add(RunButton(view, node, false));
+            buttons.Add(RunButton(view, node, false));
         }
         // The stable sort keeps the original order and moves buttons with the fill class to the
         // end.
-        into = into.OrderBy(button => button.Classes.Contains("fill") ? 1 : 0).ToList();
-        Control? form = null;
-        var cut = host.Fields.Count > 0 ? view.Form.Build(host, out form) : null;
+        buttons = buttons.OrderBy(button => button.Classes.Contains("fill") ? 1 : 0).ToList();
+        Control? bands = null;
+        var body = host.Fields.Count > 0 ? view.Form.Build(host, out bands) : null;
         if (alone)
         {
-            view.Bands = WithChoices(view, form); view.HasBar = true; view.BarTitle = Upper(inventory);
-            view.BarButtons.AddRange(into); view.ResetFields = within;
+            view.Bands = WithChoices(view, bands); view.HasBar = true; view.BarTitle = Upper(blockName);
+            view.BarButtons.AddRange(buttons); view.ResetFields = fields;
             // In the single-card case the fields live in the bands and bar, so an empty border
-            // stands in when there is no cut.
-            return cut ?? new Border();
+            // stands in when there is no body.
+            return body ?? new Border();
         }
         var reset = new Button { Classes = { "tool" }, Content = Icons.Sign("undo-2"), Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         ToolTip.SetTip(reset, Lang.T("К умолчаниям: вернуть поля этой карточки к значениям программы."));
         reset.Click += (_, _) =>
         {
-            ResetFields(view, within);
+            ResetFields(view, fields);
         };
-        reset.IsVisible = within.Count > 0;
+        reset.IsVisible = fields.Count > 0;
         var ribbon = new WrapPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
-        foreach (var button in into) ribbon.Children.Add(button);
-        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Thickness(0, 0, 0, cut != null ? 7 : 0) };
-        grid.Children.Add(new TextBlock { Classes = { "blockname" }, Text = inventory });
+        foreach (var button in buttons) ribbon.Children.Add(button);
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Margin = new Thickness(0, 0, 0, body != null ? 7 : 0) };
+        grid.Children.Add(new TextBlock { Classes = { "blockname" }, Text = blockName });
         Grid.SetColumn(ribbon, 1); grid.Children.Add(ribbon);
         Grid.SetColumn(reset, 2); grid.Children.Add(reset);
         var block = new StackPanel { Children = { grid } };
-        if (form != null) { form.Margin = new Thickness(0, 0, 0, 7); block.Children.Add(form); }
-        if (cut != null) block.Children.Add(cut);
+        if (bands != null) { bands.Margin = new Thickness(0, 0, 0, 7); block.Children.Add(bands); }
+        if (body != null) block.Children.Add(body);
         return new Border { Classes = { "card" }, Padding = new Thickness(10, 8, 8, 6), Child = block };
     }
 }
