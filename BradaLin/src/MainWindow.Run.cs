@@ -51,11 +51,11 @@ public partial class MainWindow
     {
         // Step and tool buttons are enabled only with no run, no open question, a loaded _told and
         // a ready door.
-        bool off = !_runner.Running && !_asking && _told != null && Door.Ready;
+        bool free = !_runner.Running && !_asking && _told != null && Door.Ready;
         if (_view != null)
-            foreach (Button button in _view.RunButtons) button.IsEnabled = off;
+            foreach (Button button in _view.RunButtons) button.IsEnabled = free;
         foreach (Control child in ServiceRow.Children.Concat(FolderTools.Children))
-            if (child is Button tool) tool.IsEnabled = off;
+            if (child is Button tool) tool.IsEnabled = free;
         // СТОП виден весь запуск
         StopButton.IsVisible = _runner.Running;
         // After the first STOP press the button stays disabled until _againTimer sets _stopAgain,
@@ -296,11 +296,11 @@ public partial class MainWindow
             return;
         }
 
-        string start = _runner.Start(Door.Run(node.Id, source, target, secret == null ? "" : node.Prompt, secret));
+        string failure = _runner.Start(Door.Run(node.Id, source, target, secret == null ? "" : node.Prompt, secret));
         // Start returns null on success, otherwise the reason.
-        if (start != null)
+        if (failure != null)
         {
-            AppendLines(["[ERR] " + Lang.F("не запустилось: {0}", start)]);
+            AppendLines(["[ERR] " + Lang.F("не запустилось: {0}", failure)]);
             SetStatus("Не запустилось: причина в терминале.");
             return;
         }
@@ -520,14 +520,14 @@ public partial class MainWindow
             SetStatus("Идёт операция: перезапустить окно с правами можно, когда она закончится.");
             return;
         }
-        System.Diagnostics.ProcessStartInfo? patch = SystemInfo.ElevatedStart();
-        if (patch == null) return;                      // уже с правами - незачем
+        System.Diagnostics.ProcessStartInfo? elevated = SystemInfo.ElevatedStart();
+        if (elevated == null) return;                   // уже с правами - незачем
 
         SaveWindow();
         // The single-window lock is released so the elevated instance can take it, and retaken if
         // Process.Start throws.
         OneWindow.Release();
-        try { using Process? started = Process.Start(patch); }
+        try { using Process? started = Process.Start(elevated); }
         catch (Exception)
         {
             OneWindow.Retake();

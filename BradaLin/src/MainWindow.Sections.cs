@@ -199,10 +199,10 @@ namespace BradaLin
 
             // The section chosen before is kept across a rebuild when it still exists; otherwise
             // the first section is picked. With no sections, nothing is selected.
-            Section first = _told.Layout.Sections.FirstOrDefault(section => section.Id == _section?.Id)
+            Section chosen = _told.Layout.Sections.FirstOrDefault(section => section.Id == _section?.Id)
                 ?? _told.Layout.Sections.FirstOrDefault();
-            if (first != null)
-                SelectSection(first);
+            if (chosen != null)
+                SelectSection(chosen);
         }
 
         private void SelectSection(Section section)
@@ -555,8 +555,8 @@ namespace BradaLin
 
                 int used = _pageLines[^1];
                 // take fills the rest of the last page without running past the batch. With
-                // PageLines at 200, 150 lines already used and 80 left in the batch, take is 50,
-                // and the other 30 go onto a new page on the next pass.
+                // PageLines at 100, 70 lines already used and 80 left in the batch, take is 30,
+                // and the other 50 go onto a new page on the next pass.
                 int take = Math.Min(PageLines - used, lines.Count - next);
                 List<Inline> added = new List<Inline>();
                 StringBuilder piece = new StringBuilder();

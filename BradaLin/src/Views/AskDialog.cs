@@ -67,7 +67,7 @@ public sealed class AskDialog : Window
         }
 
         var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) };
-        Button op(string name, string caption, bool answer, double right)
+        Button AddButton(string name, string caption, bool answer, double right)
         {
             var control = new Button { Name = name, Content = Lang.T(caption), MinWidth = 118, MinHeight = 30, Margin = new Thickness(0, 0, right, 0) };
             // The answer comes back from ShowDialog. Closing the window any other way returns
@@ -82,9 +82,9 @@ public sealed class AskDialog : Window
         {
             // Cancel sits on the left, has focus when the dialog opens and answers Escape. Only a
             // deliberate press on Yes returns true.
-            first = op("AskCancel", "ОТМЕНА", false, 9);
+            first = AddButton("AskCancel", "ОТМЕНА", false, 9);
             first.IsCancel = true;
-            var yes = op("AskYes", "ДА", true, 0);
+            var yes = AddButton("AskYes", "ДА", true, 0);
             // An empty tone adds no style class to Yes.
             if (tone.Length > 0)
                 yes.Classes.Add(tone);
@@ -92,7 +92,7 @@ public sealed class AskDialog : Window
         else
         {
             // The only button answers both Enter and Escape, and both close with true.
-            first = op("AskOk", "ПОНЯТНО", true, 0);
+            first = AddButton("AskOk", "ПОНЯТНО", true, 0);
             first.IsDefault = true;
             first.IsCancel = true;
         }

@@ -20,7 +20,7 @@ internal static class Hairline
     /// </summary>
     private static readonly Dictionary<string, Bitmap> Masks = new();
 
-    public static Border Icon(string name, ToggleButton? selected = null)
+    public static Border Icon(string name, ToggleButton? toggle = null)
     {
         var icon = new Border { Width = 20, Height = 20, IsHitTestVisible = false };
         // Bound to the resource, not read once, so a theme switch recolors every icon already on
@@ -29,7 +29,7 @@ internal static class Hairline
         void Set()
         {
             // A null toggle or an unset IsChecked both count as off, giving the plain asset.
-            string file = selected?.IsChecked == true ? name + "-solid" : name;
+            string file = toggle?.IsChecked == true ? name + "-solid" : name;
             if (!Masks.TryGetValue(file, out var bmp))
                 using (var s = AssetLoader.Open(new System.Uri(
                     "avares://BradaLin/Assets/Hairline/" + file + ".png")))
@@ -41,7 +41,7 @@ internal static class Hairline
             // the shape changes.
             icon.OpacityMask = new ImageBrush(bmp) { Stretch = Stretch.Uniform };
         }
-        if (selected != null) selected.IsCheckedChanged += (_, _) => Set();
+        if (toggle != null) toggle.IsCheckedChanged += (_, _) => Set();
         Set();
         return icon;
     }
