@@ -19,12 +19,11 @@ public sealed class ValueStore(List<string>? shared)
             return values;
         }
         values = new Values(page);
-        Values heard = values;
-        heard.Changed += id =>
+        values.Changed += id =>
         {
             if (_shared.Contains(id))
             {
-                _common[id] = heard.Get(id);
+                _common[id] = values.Get(id);
             }
         };
         return _pages[KeyOf(page)] = values;

@@ -145,7 +145,7 @@ public sealed class Values(Page? page)
     private static JsonNode? Typed(string kind, string value) => kind switch
     {
         "checkbox" => JsonValue.Create(value == "true"),
-        "checkboxes" => new JsonArray([.. Keys(value).Select(key => (JsonNode?)JsonValue.Create(key))]),
+        "checkboxes" => new JsonArray([.. Keys(value).Select(key => JsonValue.Create(key))]),
         "number" when double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double number) => JsonValue.Create(number),
         _ => JsonValue.Create(value),
     };
