@@ -12,7 +12,7 @@ using static BradaLin.Tests.TestWindow;
 
 namespace BradaLin.Tests;
 
-// Issue 3's jobs through the started window, against the worker stand-in.
+// The window's start, runs and stop through the door, against the worker stand-in.
 public class WindowDoorTests : IDisposable
 {
     public WindowDoorTests()
